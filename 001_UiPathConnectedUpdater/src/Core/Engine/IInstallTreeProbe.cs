@@ -1,0 +1,6 @@
+namespace UiPath.Connected.Updater.Core.Engine;
+
+public interface IInstallTreeProbe
+{
+    InstallTreeReport FindMissingTree();
+}

@@ -1,0 +1,7 @@
+namespace UiPath.Connected.Updater.Core.Engine.Polling;
+
+public interface IPollingGenerator
+{
+    Task GetNext();
+    void SkipWait();
+}

@@ -1,0 +1,9 @@
+namespace UiPath.Connected.Updater.Core;
+
+public interface IFileLogging
+{
+    /// <summary>
+    /// Null leaves the choice between per-user and per-machine logging to the implementation.
+    /// </summary>
+    void Start(bool? perUser);
+}

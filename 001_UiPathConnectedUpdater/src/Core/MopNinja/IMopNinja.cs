@@ -1,0 +1,6 @@
+namespace UiPath.Connected.Updater.Core.MopNinja;
+
+public interface IMopNinja
+{
+    Task EnsureProcessesKilled(string installerVersion);
+}

@@ -1,0 +1,6 @@
+namespace UiPath.Connected.Updater.Core.Online;
+
+internal interface IChannelMigrationService
+{
+    Task MigrateAsync();
+}

@@ -1,0 +1,6 @@
+namespace UiPath.Connected.Updater.Core.Platform;
+
+public interface IFailedInstallRollback
+{
+    void RequestRollback(string reason);
+}

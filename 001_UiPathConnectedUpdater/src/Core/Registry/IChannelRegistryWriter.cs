@@ -1,0 +1,6 @@
+namespace UiPath.Connected.Updater.Core.Registry;
+
+public interface IChannelRegistryWriter
+{
+    void WriteChannel(string channelName);
+}

@@ -1,0 +1,6 @@
+namespace UiPath.Connected.Updater.Core.StateManagement;
+
+public interface IInstallerConfigurationFileHandler
+{
+    string GetInstallerConfigurationFile(string initialPath);
+}

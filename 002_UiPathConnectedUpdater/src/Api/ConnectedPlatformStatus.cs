@@ -1,0 +1,11 @@
+namespace UiPath.Connected.Updater.Api;
+
+/// <summary>
+/// Implicit values in declaration order; append new members at the end.
+/// </summary>
+public enum ConnectedPlatformStatus
+{
+    NotUsingConnectedPlatform,
+    UsingConnectedPerMachine,
+    UsingConnectedPerUser
+}

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace UiPath.Connected.InstallDiagnostics
+{
+    public partial class App : Application
+    {
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+using System.Security.Cryptography.X509Certificates;
+
+namespace UiPath.Connected.Package.Api.JsonSigning.Validation;
+
+public interface ICertificateValidator
+{
+    /// <summary>
+    /// Signals failure by throwing, not by a return value.
+    /// </summary>
+    void ValidateCertificate(X509Certificate2 certificate, DateTime signingTime, CertificateValidationOptions options = CertificateValidationOptions.All);
+}
