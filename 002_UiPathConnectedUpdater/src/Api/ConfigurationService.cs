@@ -218,7 +218,7 @@ namespace UiPath.Connected.Updater.Api
             return new Config.Configuration(
                 new Config.LegacyInstallationId{ InstallationId = idResolution.Id },
                 apiConfig ?? new Config.UpdaterApi(),
-                configFileExists: apiConfig is not null,
+                usingConnectedPlatform: apiConfig is not null,
                 idResolution.Source,
                 idResolution.Conflict);
         }

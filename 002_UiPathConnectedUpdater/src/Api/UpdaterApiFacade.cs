@@ -99,7 +99,8 @@ namespace UiPath.Connected.Updater.Api
     {
         NotUsingConnectedPlatform,
         UsingConnectedPerMachine,
-        UsingConnectedPerUser
+        UsingConnectedPerUser,
+        UsingTraditionalPlatform = NotUsingConnectedPlatform
     }
 
     public interface IKickstartService
@@ -133,7 +134,7 @@ namespace UiPath.Connected.Updater.Api
     /// </summary>
     public interface IConfigurationService
     {
-        Configuration Get(bool isPerUser);
+        Configuration Get(bool perUserMode);
         void Set(bool isPerUser, UpdaterApi apiConfig, LegacyInstallationId installationId);
         void Remove(bool isPerUser);
     }
