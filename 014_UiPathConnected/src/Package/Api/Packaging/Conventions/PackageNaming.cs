@@ -19,7 +19,7 @@ public static class PackageNaming
     /// </summary>
     public static string GetPackageExtension(CompressionFormat compression) => compression switch
     {
-        CompressionFormat.TarLz => "tar.lz",
+        CompressionFormat.TarLZip => "tar.lz",
         CompressionFormat.Zip => "zip",
         _ => throw new NotSupportedException($"Compression format '{compression}' is not supported.")
     };
