@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
+using UiPath.Connected.Updater.Client.Logging;
 using UiPath.Connected.Updater.Core.ApplicationConstants;
 using UiPath.Connected.Updater.Observability;
 using UiPath.Connected.Updater.Observability.Logging;

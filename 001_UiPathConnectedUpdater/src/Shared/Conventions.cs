@@ -74,7 +74,7 @@ namespace UiPath.Connected.Updater.Shared
         /// Returns the unique filename for a package entry.
         /// </summary>
         /// <param name="package">The package metadata entry.</param>
-        public static string GetUniqueFileName(this Package package)
+        public static string GetUniqueFileName(this Online.DataModels.Package package)
             => GetFilename(package.Name, package.Version);
 
         /// <summary>Registry key for the updater version state.</summary>

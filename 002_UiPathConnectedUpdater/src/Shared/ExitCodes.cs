@@ -18,5 +18,16 @@ public enum ExitCodes
     STATUS_SIGNATURE_VALIDATION_FAILED = 69,
     STATUS_AUTO_UPDATE_DISABLED = 70,
     STATUS_UP_TO_DATE = 71,
-    STATUS_UPDATE_DISALLOWED_BY_POLICY = 72
+    STATUS_UPDATE_DISALLOWED_BY_POLICY = 72,
+
+    // The names the command layer and the CLIs use for the same codes.
+    Success = OK,
+    NoError = OK,
+    NO_ERROR = OK,
+    Error = ERROR,
+    ProcessFailure = ERROR,
+    EngineBusy = ENGINE_BUSY,
+    E_UPDATE_ONGOING = ENGINE_BUSY_INSTALL,
+    UpdateReadyOrRunning = STATUS_UPDATE_READY_OR_RUNNING,
+    AutoUpdateDisabled = STATUS_AUTO_UPDATE_DISABLED
 }

@@ -23,6 +23,12 @@ namespace UiPath.Connected.Common
         UpdateReady = 14,
         InsufficientDiskSpace = 15,
         PackagePathTooLong = 16,
-        DeferredNobodyPresent = 17
+        DeferredNobodyPresent = 17,
+
+        // The names the setup communication uses for the same codes.
+        Success = Ok,
+        Delayed = UserPostponedUpgrade,
+        Deferred = AsyncDownloadInProgress,
+        WaitingRestart = UpdateReady
     }
 }

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
 using UiPath.Connected.Updater.Client.Commands;
-using UiPath.Connected.Updater.Core.Class;
 using UiPath.Connected.Updater.Core.StateManagement;
 using UiPath.Connected.Updater.Shared;
 using UiPath.Connected.Updater.Shared.GroupPolicy;

@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using UiPath.Connected.Updater.Client.Commands;
-using UiPath.Connected.Updater.Core.Common;
 using UiPath.Updater.Core.Microsoft;
 
 namespace UiPath.Connected.Updater.Core.Command

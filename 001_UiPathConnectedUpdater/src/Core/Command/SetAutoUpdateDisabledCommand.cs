@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Threading.Tasks;
 using UiPath.Connected.Updater.Client.Commands;
-using UiPath.Connected.Updater.Core.Common;
 using UiPath.Connected.Updater.Core.StateManagement;
 using UiPath.Connected.Updater.Shared.GroupPolicy;
 using UiPath.Updater.Core.Microsoft;

@@ -6,6 +6,7 @@ using UiPath.Connected.Updater.Client.Commands;
 using UiPath.Connected.Updater.Core.ApplicationConstants;
 using UiPath.Connected.Updater.Core.Engine;
 using UiPath.Connected.Updater.Core.StateManagement;
+using UiPath.Connected.Updater.Shared;
 using UiPath.Updater.Core.Microsoft;
 
 namespace UiPath.Connected.Updater.Core.Command;
@@ -25,8 +26,8 @@ public class StartCommand : BaseCommand<StartRequest>
         if (!engine.IsRunning)
         {
             ICoreHostConstants constants = serviceProvider.GetService<ICoreHostConstants>();
-            // State is loaded with true only on Service hosts.
-            engine.LoadState(constants.HostType == CoreHostType.Service);
+            // State is loaded per-user only in the per-user host.
+            engine.LoadState(constants.HostType == CoreHostType.UserHost);
 
             // Pausing before Run makes an unconfigured engine start paused.
             if (!serviceProvider.GetService<IConfigurationProvider>().IsConfigured())

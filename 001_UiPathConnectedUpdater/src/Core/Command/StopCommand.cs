@@ -10,7 +10,7 @@ using UiPath.Updater.Core.Microsoft;
 namespace UiPath.Connected.Updater.Core.Command;
 
 /// <summary>
-/// Stops the listener (Service hosts only) and the engine.
+/// Stops the listener (per-user hosts only) and the engine.
 /// </summary>
 public class StopCommand : BaseCommand<StopRequest>
 {
@@ -21,8 +21,8 @@ public class StopCommand : BaseCommand<StopRequest>
     {
         ICoreHostConstants constants = serviceProvider.GetService<ICoreHostConstants>();
 
-        // Only Service hosts run the command listener; other hosts skip straight to the engine.
-        if (constants.HostType == CoreHostType.Service)
+        // Only the per-user host stops its command listener; other hosts skip straight to the engine.
+        if (constants.HostType == CoreHostType.UserHost)
         {
             await serviceProvider.GetService<ICommandListener>().StopServer();
         }

@@ -6,7 +6,7 @@ namespace UiPath.Connected.Updater.Core.DepedencyInjection;
 /// Hides the base SendAndWait with a fixed longer reply timeout; callers typed as Client still
 /// reach the base method.
 /// </summary>
-internal class TestClient : Client
+internal class TestClient : UiPath.Connected.Updater.Communication.Client
 {
     // 10-minute cap for waiting on a reply in the test routing path.
     private const int TEST_DEFAULT_WAIT_TIME = 600_000;

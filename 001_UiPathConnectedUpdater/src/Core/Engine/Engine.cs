@@ -164,6 +164,8 @@ internal class Engine : IEngine
 
     public bool IsPaused => _engineState.Snapshot.Parked;
 
+    public bool IsBusy => _engineState.Snapshot.WorkHolder is not null;
+
     public Task WaitForLoopFinished => _loop.Finished;
 
     public void Run()
@@ -628,7 +630,7 @@ internal class Engine : IEngine
             targetAboveMaxAllowed));
         // A missing tree returns before any cancel, check or install, so nothing staged is
         // touched.
-        if (plan.Decision == PreCheckDecision.TreeMissing)
+        if (plan.Decision == PreCheckDecision.SkipInstallTreeMissing)
         {
             _logger.LogTrace("The install tree is gone; the pass does nothing");
             return new UpdatePassResult(UpdatePassOutcome.InstallTreeMissing);
@@ -689,7 +691,7 @@ internal class Engine : IEngine
         // outcome, which ToSyncUpgradeExitCode uses to tell 69 from 66.
         if (postCheck.Decision != PostCheckDecision.Install)
         {
-            return new UpdatePassResult(postCheck.Decision == PostCheckDecision.UpToDate ? UpdatePassOutcome.NothingToInstall : UpdatePassOutcome.CheckFailed, checkResult.Outcome);
+            return new UpdatePassResult(postCheck.Decision == PostCheckDecision.NothingToInstall ? UpdatePassOutcome.NothingToInstall : UpdatePassOutcome.CheckFailed, checkResult.Outcome);
         }
 
         _logger.LogTrace("Install triggered for platform {platformVersion}", candidateForInstall!.PlatformVersion);
@@ -841,7 +843,7 @@ internal class Engine : IEngine
             return new UpdateCheckResult(UpdateCheckOutcome.UpToDate, candidatePlatform);
         }
 
-        return new UpdateCheckResult(_engineState.CurrentPlatform == null ? UpdateCheckOutcome.FirstInstall : UpdateCheckOutcome.Upgrade, candidatePlatform);
+        return new UpdateCheckResult(_engineState.CurrentPlatform == null ? UpdateCheckOutcome.NoPlatformInstalled : UpdateCheckOutcome.UpdateAvailable, candidatePlatform);
     }
 
     // A staged target above the operator's MaxAllowedVersion is abandoned so the next check

@@ -1,5 +1,3 @@
-using UiPath.Connected.Updater.Core.Download;
-using UiPath.Connected.Updater.Core.Download.Stagers;
 
 namespace UiPath.Connected.Updater.Core.Engine;
 

@@ -27,13 +27,13 @@ internal sealed class UpdatePassResult
     public UpdatePassResult(
         UpdatePassOutcome outcome,
         UpdateCheckOutcome? checkOutcome = null,
-        PlatformStatus? finalStatus = null,
-        bool errorFromInstaller = false)
+        PlatformStatus? FinalStatus = null,
+        bool ErrorFromInstaller = false)
     {
         Outcome = outcome;
         CheckOutcome = checkOutcome;
-        FinalStatus = finalStatus;
-        ErrorFromInstaller = errorFromInstaller;
+        this.FinalStatus = FinalStatus;
+        this.ErrorFromInstaller = ErrorFromInstaller;
     }
 
     public UpdatePassOutcome Outcome { get; }

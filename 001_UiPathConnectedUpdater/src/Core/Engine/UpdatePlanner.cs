@@ -9,13 +9,13 @@ namespace UiPath.Connected.Updater.Core.Engine;
 /// target compares with the candidate.
 /// </summary>
 [ExcludeFromCodeCoverage]
-internal readonly record struct PostCheckFacts(
+internal record struct PostCheckFacts(
     UpdatePassTrigger Trigger,
     bool FinishInFlightOnly,
     UpdateCheckOutcome CheckOutcome,
     PlatformStatus? CandidateStatus,
     PlatformStatus? TargetStatus,
-    int? TargetVersusCandidate);
+    int? TargetVersusCandidate = null);
 
 /// <summary>
 /// What should happen before the update check runs, given the trigger and what the
@@ -63,7 +63,7 @@ internal static class UpdatePlanner
     {
         // Only a periodic pass is held back by disabled auto-update; every other trigger leaves
         // this false.
-        var finishInFlightOnly = facts.Trigger == UpdatePassTrigger.Periodic
+        var finishInFlightOnly = facts.Trigger == UpdatePassTrigger.Auto
                                  && facts.AutoUpdateDisabled;
 
         // Checked before everything else, so a missing install tree never abandons a staged
@@ -94,8 +94,8 @@ internal static class UpdatePlanner
                             : candidate is PlatformStatus.Delayed or PlatformStatus.WaitingForUser;
 
             return new PreCheckPlan(ready
-                                        ? PreCheckDecision.ProceedWithCandidate
-                                        : PreCheckDecision.AwaitCandidate,
+                                        ? PreCheckDecision.InstallStagedTarget
+                                        : PreCheckDecision.NoEligibleTarget,
                                     abandonTarget,
                                     finishInFlightOnly);
         }
@@ -137,8 +137,8 @@ internal static class UpdatePlanner
                 return new PostCheckPlan
                 {
                     Decision = facts.CheckOutcome == UpdateCheckOutcome.UpToDate
-                                   ? PostCheckDecision.ReportUpToDate
-                                   : PostCheckDecision.ReportNothingToInstall,
+                                   ? PostCheckDecision.NothingToInstall
+                                   : PostCheckDecision.CheckFailed,
                 };
         }
 
@@ -169,8 +169,8 @@ internal static class UpdatePlanner
             }
         }
 
-        // Every trigger but Periodic counts as self-raised and gets forced permission.
-        var isSelfRaised = facts.Trigger != UpdatePassTrigger.Periodic;
+        // Every trigger but Auto counts as self-raised and gets forced permission.
+        var isSelfRaised = facts.Trigger != UpdatePassTrigger.Auto;
 
         // Retry and unattended preparation follow the status of whichever platform will actually
         // be installed.
@@ -210,8 +210,8 @@ internal static class UpdatePlanner
         => status is PlatformStatus.Delayed
                       or PlatformStatus.Restarting
                       or PlatformStatus.WaitingForUser
-                      or PlatformStatus.UpdateIgnored
-                      or PlatformStatus.UpdateBlocked;
+                      or PlatformStatus.Downloading
+                      or PlatformStatus.UpdateReady;
 
     /// <summary>
     /// The outcome a pass's own final status settles on.

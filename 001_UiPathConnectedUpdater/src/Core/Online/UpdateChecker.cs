@@ -6,7 +6,6 @@ using UiPath.Connected.Updater.Core.StateManagement;
 using UiPath.Connected.Updater.Core.Telemetry;
 using UiPath.Connected.Updater.Shared.Online;
 using UiPath.Connected.Updater.Shared.Online.DataModels;
-using UiPath.Connected.Updater.Shared.Platform;
 
 using IPlatformRepository = UiPath.Connected.Updater.Core.Platform.IPlatformRepository;
 
@@ -51,8 +50,8 @@ internal class UpdateChecker(
             // carried here is what lets it be recorded as what it was.
             return PlatformRetrievalResult.Failure(
                 retrieval.Reason == PlatformDefinitionFailureReason.PolicyCappedAllVersions
-                    ? PlatformRetrievalError.PolicyCappedAllVersions
-                    : PlatformRetrievalError.DefinitionUnavailable);
+                    ? PlatformRetrievalError.PolicyCapped
+                    : PlatformRetrievalError.Other);
         }
 
         var platformVersion = platformDefinitionProvider.GetPlatformVersion(platformDefinition);

@@ -27,7 +27,7 @@ public interface IPlatform
     /// A null currentPlatform makes this a first install, and the FirstInstall step replaces
     /// UpgradePackages.
     /// </summary>
-    public Task InstallPlatform(IPlatform? currentPlatform, bool allowUpdaterUpdates, bool interactive, string callerId);
+    public Task InstallPlatform(IPlatform? currentPlatform, bool allowUpdaterUpdates, bool interactive, string sessionId);
 
     public void PrepareUnattendedInstall();
 

@@ -297,7 +297,7 @@ internal class Platform : IPlatform
 
                 return setupResult switch
                 {
-                    SetupResult.Completed => PlatformStatus.Completed,
+                    SetupResult.Success => PlatformStatus.Completed,
                     SetupResult.Delay => PlatformStatus.Delayed,
                     SetupResult.AsyncDownload => PlatformStatus.Downloading,
                     SetupResult.UpdateReady => PlatformStatus.UpdateReady,
@@ -314,7 +314,7 @@ internal class Platform : IPlatform
                 var installResult = await _platformService.FirstInstall(this, interactive, callerId);
                 return installResult switch
                 {
-                    SetupResult.Completed => PlatformStatus.Completed,
+                    SetupResult.Success => PlatformStatus.Completed,
                     SetupResult.InstallerFailed => FailInstaller(),
                     _ => PlatformStatus.Error
                 };

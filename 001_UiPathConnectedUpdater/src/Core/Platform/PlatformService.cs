@@ -108,7 +108,7 @@ internal class PlatformService : IPlatformService
             _logger.LogTrace("Downloading {url} to {downloadPath}",
                 url, downloadPath);
             order = _packageDownloader.AddDownloadOrder(
-                packageName, url, downloadPath, true, cancellationTokenSource: cancellationTokenSource);
+                packageName, url, downloadPath, true, null, cancellationTokenSource);
         }
 
         // The wait runs on the thread pool. Cancellation surfaces as a Cancelled status carrying

@@ -9,7 +9,7 @@ using Microsoft.Extensions.Logging;
 using Azure.Monitor.OpenTelemetry.Exporter;
 using Microsoft.Extensions.Logging.Abstractions;
 using OpenTelemetry.Logs;
-using OpenTelemetry.Exporter;
+using UiPath.Connected.Updater.Client.Telemetry;
 using UiPath.Connected.Updater.Api.Config;
 using Updater.Shared.Telemetry;
 
@@ -142,7 +142,8 @@ internal class BaseTelemetry : ITelemetry, IDisposable
         }
     }
 
-    public virtual Activity? StartActivity(string activityName, ActivityKind kind = default, string traceId = "", string spanId = "")
+    public virtual Activity? StartActivity(string activityName, ActivityKind kind = default, string traceId = "", string spanId = "",
+        string callerMemberName = "", string sourceFilePath = "")
     {
         Activity? activity = null;
         // A parent context is used only when both ids are present and valid; otherwise a new root
@@ -190,6 +191,8 @@ internal class BaseTelemetry : ITelemetry, IDisposable
     /// Flushes pending spans for up to 10 seconds before release; it is also called on disable, so
     /// the instance stays reusable.
     /// </summary>
+    public void Flush() => _tracerProvider?.ForceFlush(FlushTimeoutMs);
+
     public void Dispose()
     {
         _tracerProvider?.ForceFlush(FlushTimeoutMs);

@@ -111,7 +111,8 @@ namespace UiPath.Connected.Updater.Core.Telemetry
             _stateManager = stateManager;
         }
 
-        public override Activity StartActivity(string activityName, ActivityKind kind = ActivityKind.Internal, string traceId = "", string spanId = "")
+        public override Activity StartActivity(string activityName, ActivityKind kind = ActivityKind.Internal, string traceId = "", string spanId = "",
+            string callerMemberName = "", string sourceFilePath = "")
         {
             var activity = base.StartActivity(activityName, kind, traceId, spanId);
 

@@ -122,11 +122,11 @@ internal class PlatformDefinitionProvider : IPlatformDefinitionProvider
             }
 
             // DowngradeOffer is true only when the policy excludes every installable version. That
-            // case is reported as GpoMaxAllowedVersion instead of Unavailable.
+            // case is reported as PolicyCappedAllVersions instead of Unavailable.
             var (resolved, downgradeOffer) = ResolveAllowedPlatform(selected, installableVersions, currentPlatform);
             return resolved == null
                 ? new PlatformDefinitionRetrieval(null, downgradeOffer
-                    ? PlatformDefinitionFailureReason.GpoMaxAllowedVersion
+                    ? PlatformDefinitionFailureReason.PolicyCappedAllVersions
                     : PlatformDefinitionFailureReason.Unavailable)
                 : new PlatformDefinitionRetrieval(resolved, PlatformDefinitionFailureReason.None);
         }

@@ -27,4 +27,6 @@ public enum InstallationIdSource
 
     /// <summary>Machine bootstrap was permitted, had to generate a new install ID, and persisted it under %ProgramData% (wire: <c>regenerated</c>). Consumers may treat as still referencing the stable machine-wide tree, but should expect downstream ID changes until later snapshots arrive.</summary>
     Regenerated = 5,
+
+    AlreadyEstablished = 6,
 }

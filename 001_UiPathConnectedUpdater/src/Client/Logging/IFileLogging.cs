@@ -1,9 +1,9 @@
-namespace UiPath.Connected.Updater.Core;
+namespace UiPath.Connected.Updater.Client.Logging;
 
 public interface IFileLogging
 {
     /// <summary>
     /// Null leaves the choice between per-user and per-machine logging to the implementation.
     /// </summary>
-    void Start(bool? perUser);
+    void Start(bool? perUser = null);
 }

@@ -1,6 +1,6 @@
 using System;
 
-namespace UiPath.Connected.Updater.Core.Command
+namespace UiPath.Connected.Updater.Client.Commands
 {
     public record CommandResult(string Message, int Code)
     {
