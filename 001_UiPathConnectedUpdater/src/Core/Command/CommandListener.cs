@@ -131,7 +131,7 @@ internal class CommandListener : ICommandListener
 
                     // A throw or a null result both become the ExitCodes.ERROR string in place of
                     // a formatted CommandResult.
-                    return commandResult == null ? ExitCodes.ERROR.ToString() : commandResult.ToString();
+                    return commandResult == null ? nameof(ExitCodes.ERROR) : commandResult.ToString();
                 })
                 .Result;
 

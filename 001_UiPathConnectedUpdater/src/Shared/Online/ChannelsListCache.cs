@@ -1,9 +1,11 @@
+using System.Diagnostics;
 using UiPath.Connected.Updater.Shared.Online.DataModels;
 
 namespace UiPath.Connected.Updater.Shared.Online;
 
 /// <summary>
-/// Keeps the channels list of each URL once fetched, until InvalidateAsync. A failed fetch is not kept.
+/// Keeps the channels list of each URL once fetched, until InvalidateAsync. A failed fetch is logged, answers null
+/// (which every caller reads as "no list") and is not kept.
 /// </summary>
 internal sealed class ChannelsListCache : IChannelsListCache
 {
@@ -27,6 +29,11 @@ internal sealed class ChannelsListCache : IChannelsListCache
                 _lists[url] = list;
             }
             return list;
+        }
+        catch (Exception e)
+        {
+            Trace.TraceWarning($"Could not read the channels list at '{Core.ChannelsUrlRedaction.Redact(url)}': {e.Message}");
+            return null;
         }
         finally
         {

@@ -206,6 +206,8 @@ sealed class PipeConnection : IDisposable
             // Disconnected fires only for a lost or corrupt stream, not when Stop ended the loop.
             if (restartNeeded)
             {
+                // The stream is gone, so a reply can no longer come: pending SendAndWait calls end with null.
+                _cancellationSource.TrySetResult(true);
                 Disconnected?.Invoke(this);
             }
         });
