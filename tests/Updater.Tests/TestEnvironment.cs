@@ -19,6 +19,15 @@ internal static class TestEnvironment
         Environment.SetEnvironmentVariable("UIPATH_CP_LOG_ROOT", Path.Combine(Root, "logs"));
     }
 
+    /// <summary>A fresh HOME (with its data folder) for a test that keeps state per user.</summary>
+    public static string NewHome()
+    {
+        var home = NewFolder("home");
+        Directory.CreateDirectory(Path.Combine(home, ".local", "share"));
+        Environment.SetEnvironmentVariable("HOME", home);
+        return home;
+    }
+
     public static string NewFolder(string name)
     {
         var path = Path.Combine(Root, name + "-" + Guid.NewGuid().ToString("N")[..6]);
