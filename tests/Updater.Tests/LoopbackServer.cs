@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 
 namespace Updater.Tests;
 
@@ -12,11 +11,7 @@ internal sealed class LoopbackServer : IDisposable
 
     public LoopbackServer(Action<HttpListenerContext> handle)
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        Prefix = $"http://127.0.0.1:{port}/";
+        Prefix = $"http://127.0.0.1:{TestEnvironment.FreePort()}/";
         _listener.Prefixes.Add(Prefix);
         _listener.Start();
         _ = Task.Run(async () =>

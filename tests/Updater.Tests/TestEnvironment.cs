@@ -17,6 +17,9 @@ internal static class TestEnvironment
         Environment.SetEnvironmentVariable("HOME", Root);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
         Environment.SetEnvironmentVariable("UIPATH_CP_LOG_ROOT", Path.Combine(Root, "logs"));
+        // The feed stand-in runs on 127.0.0.1 with no revocation lists.
+        Environment.SetEnvironmentVariable("UIPATH_CP_CERT_REVOCATION_OFFLINE", "1");
+        Environment.SetEnvironmentVariable("no_proxy", "127.0.0.1");
     }
 
     /// <summary>A fresh HOME (with its data folder) for a test that keeps state per user.</summary>
@@ -26,6 +29,15 @@ internal static class TestEnvironment
         Directory.CreateDirectory(Path.Combine(home, ".local", "share"));
         Environment.SetEnvironmentVariable("HOME", home);
         return home;
+    }
+
+    public static int FreePort()
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
     }
 
     public static string NewFolder(string name)

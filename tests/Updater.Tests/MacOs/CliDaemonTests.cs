@@ -11,46 +11,10 @@ namespace Updater.Tests.MacOs;
 
 public class CliDaemonTests
 {
-    /// <summary>A per-user daemon composed as the host does it, its state in a fresh HOME.</summary>
-    internal sealed class Daemon : IAsyncDisposable
-    {
-        public ServiceProvider Provider { get; } = MacOsUpdaterComposition.CreateServiceProvider(null, perUser: true);
-        private readonly Task _server;
-
-        private Daemon()
-        {
-            _server = Provider.GetRequiredService<ICommandListener>().StartServer(perUser: true);
-        }
-
-        public static async Task<Daemon> StartAsync()
-        {
-            TestEnvironment.NewHome();
-            var daemon = new Daemon();
-            await MacOsDaemonHost.ApplyStartPosture(daemon.Provider, perUser: true);
-            return daemon;
-        }
-
-        public async ValueTask DisposeAsync()
-        {
-            Provider.GetRequiredService<IEngine>().Stop();
-            await Provider.GetRequiredService<ICommandListener>().StopServer();
-            await _server.WaitAsync(TimeSpan.FromSeconds(10));
-            await Provider.DisposeAsync();
-        }
-    }
-
-    internal static async Task<(int Code, string Out, string Error)> Cli(params string[] args)
-    {
-        var output = new StringWriter();
-        var error = new StringWriter();
-        var code = await UiPath.Connected.MacOS.Updater.MacOsCli.Program.Run(args, new CliConsole(output, error, errorIsTerminal: false));
-        return (code, output.ToString().Trim(), error.ToString());
-    }
-
     [Fact]
     public async Task EveryLocalCommandIsAnsweredByTheDaemon()
     {
-        await using var daemon = await Daemon.StartAsync();
+        await using var daemon = await DaemonHarness.StartAsync();
         var cases = new (string Line, int Code, string Output)[]
         {
             ("configure -channel Stable -channelList http://127.0.0.1:9/channels.json", 0, "ChannelName Stable"),
@@ -75,12 +39,12 @@ public class CliDaemonTests
         };
         foreach (var (line, code, output) in cases)
         {
-            var result = await Cli([.. line.Split(' '), "-perUser", "-wait"]);
+            var result = await DaemonHarness.Cli([.. line.Split(' '), "-perUser", "-wait"]);
             Assert.True(code == result.Code, $"{line}: {result}");
             Assert.Contains(output, result.Out);
         }
 
-        Assert.Equal(0, (await Cli("stop", "-perUser")).Code);
+        Assert.Equal(0, (await DaemonHarness.Cli("stop", "-perUser")).Code);
         await daemon.Provider.GetRequiredService<IEngine>().WaitForLoopFinished.WaitAsync(TimeSpan.FromSeconds(30));
     }
 
@@ -88,9 +52,9 @@ public class CliDaemonTests
     public async Task HelpIsLocalAndANoDaemonCommandFails()
     {
         TestEnvironment.NewHome();
-        var help = await Cli("help");
+        var help = await DaemonHarness.Cli("help");
         Assert.Equal(0, help.Code);
-        var noDaemon = await Cli("get_channel", "-perUser", "-wait");
+        var noDaemon = await DaemonHarness.Cli("get_channel", "-perUser", "-wait");
         Assert.Equal(1, noDaemon.Code);
         Assert.Contains("Could not connect to the per-user updater daemon", noDaemon.Error);
     }

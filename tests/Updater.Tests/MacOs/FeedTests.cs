@@ -1,0 +1,150 @@
+using Xunit;
+using static Updater.Tests.MacOs.DaemonHarness;
+
+namespace Updater.Tests.MacOs;
+
+/// <summary>The network jobs, with the feed stand-in and a daemon started by the test.</summary>
+public class FeedTests
+{
+    /// <summary>A feed stand-in in its own folder and port, with its codesign stand-in first on PATH.</summary>
+    private sealed class Feed : IDisposable
+    {
+        private readonly string _dir = TestEnvironment.NewFolder("feed");
+        private readonly int _port = TestEnvironment.FreePort();
+        private global::FeedServer.FeedServer _server;
+
+        public Feed(params string[] versions)
+        {
+            _server = new global::FeedServer.FeedServer(_dir, _port, versions);
+            var path = Environment.GetEnvironmentVariable("PATH")!;
+            if (!path.StartsWith(_server.BinFolder)) Environment.SetEnvironmentVariable("PATH", _server.BinFolder + ":" + path);
+        }
+
+        public string ChannelsUrl => _server.ChannelsUrl;
+        public string File(string path) => Path.Combine(_server.FeedFolder, path);
+
+        /// <summary>Restarts the feed on the same folder and port with other versions.</summary>
+        public void Publish(params string[] versions)
+        {
+            _server.Dispose();
+            _server = new global::FeedServer.FeedServer(_dir, _port, versions);
+        }
+
+        public void Dispose() => _server.Dispose();
+    }
+
+    private static async Task<DaemonHarness> Configured(Feed feed)
+    {
+        var daemon = await StartAsync();
+        Assert.Equal(0, (await Send($"configure -channel Stable -channelList {feed.ChannelsUrl}")).Code);
+        return daemon;
+    }
+
+    [Fact]
+    public async Task ChannelsAreListedDescribedAndNamesChecked()
+    {
+        using var feed = new Feed("1.0.0");
+        await using var daemon = await StartAsync();
+
+        var unknown = await Send($"configure -channel Nope -channelList {feed.ChannelsUrl}");
+        Assert.Equal(1, unknown.Code);
+        Assert.Contains("Channel 'Nope' was not found", unknown.Out);
+        Assert.Equal(0, (await Send($"configure -channel Stable -channelList {feed.ChannelsUrl}")).Code);
+        Assert.Equal((0, "Stable"), ((await Send("get_channels")).Code, (await Send("get_channels")).Out));
+        var described = await Send($"describe_channel -channel Stable -channelsUrl {feed.ChannelsUrl}");
+        Assert.Equal("{\"ok\":true,\"platformVersion\":\"1.0.0\",\"products\":[{\"name\":\"Robot\",\"version\":\"1.0.0\"}]}", described.Out);
+    }
+
+    [Fact]
+    public async Task InstallThenCheckThenTriggeredUpdate()
+    {
+        using var feed = new Feed("1.0.0");
+        await using var daemon = await Configured(feed);
+
+        Assert.Equal(0, (await Send("install")).Code);
+        Assert.StartsWith("install --platformInstallFolder", daemon.InstallerLog);
+        Assert.Equal(71, (await SendWhenIdle("check_for_update")).Code);
+
+        feed.Publish("1.0.0", "2.0.0");
+        Assert.Equal((0, "2.0.0"), ((await SendWhenIdle("check_for_update")).Code, (await SendWhenIdle("check_for_update")).Out));
+        Assert.Equal(0, (await SendWhenIdle("trigger_update")).Code);
+        Assert.Contains("\"currentPlatformVersion\":\"2.0.0\"", await WaitForStatus("2.0.0\",\"ok\""));
+        Assert.Contains("\nupgrade --platformInstallFolder", daemon.InstallerLog);
+    }
+
+    [Fact]
+    public async Task StagedUpdateWaitsForStartUpdate()
+    {
+        using var feed = new Feed("1.0.0");
+        await using var daemon = await Configured(feed);
+        Assert.Equal(0, (await Send("install")).Code);
+        Assert.Equal(1, (await Send("start_update")).Code);
+
+        File.WriteAllText(Path.Combine(daemon.Home, "installer-cli.exit"), "14");
+        feed.Publish("1.0.0", "2.0.0");
+        Assert.Equal(0, (await SendWhenIdle("trigger_update")).Code);
+        Assert.Contains("UpdateReadyNotTriggered", await WaitForStatus("UpdateReadyNotTriggered"));
+
+        File.Delete(Path.Combine(daemon.Home, "installer-cli.exit"));
+        Assert.Equal(0, (await Send("start_update")).Code);
+        Assert.Contains("\"currentPlatformVersion\":\"2.0.0\"", await WaitForStatus("2.0.0\",\"ok\""));
+    }
+
+    [Fact]
+    public async Task TimedPassUpdatesWithoutACommand()
+    {
+        using var feed = new Feed("1.0.0");
+        Environment.SetEnvironmentVariable("UIPATH_CP_POLLING_MILISECONDS", "500");
+        try
+        {
+            await using var daemon = await Configured(feed);
+            Assert.Equal(0, (await Send("install -startPolling")).Code);
+            feed.Publish("1.0.0", "2.0.0");
+            Assert.Contains("\"currentPlatformVersion\":\"2.0.0\"", await WaitForStatus("2.0.0\",\"ok\""));
+            Assert.Contains("--currentManifest", daemon.InstallerLog);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("UIPATH_CP_POLLING_MILISECONDS", null);
+        }
+    }
+
+    [Fact]
+    public async Task ChangeAndUninstallRunTheInstaller()
+    {
+        using var feed = new Feed("1.0.0");
+        await using var daemon = await Configured(feed);
+        Assert.Equal(0, (await Send("install")).Code);
+
+        Assert.Equal(0, (await Send("change")).Code);
+        Assert.Contains("\ninstall --platformInstallFolder", daemon.InstallerLog);
+        Assert.Equal(0, (await Send("uninstall")).Code);
+        Assert.Contains("\nuninstall --platformInstallFolder", daemon.InstallerLog);
+    }
+
+    [Fact]
+    public async Task StoppedFeedAlteredManifestAndAlteredZipAreRefused()
+    {
+        using var feed = new Feed("1.0.0");
+        var zip = feed.File("artifacts/UiPath.Connected.Installer.1.0.0.zip");
+        File.AppendAllText(zip, "altered");
+        await using (var daemon = await Configured(feed))
+        {
+            Assert.NotEqual(0, (await Send("install")).Code);
+            Assert.Equal("", daemon.InstallerLog);
+        }
+
+        feed.Publish("1.0.0");
+        await using (var daemon = await Configured(feed))
+        {
+            Assert.Equal(0, (await Send("install")).Code);
+            feed.Publish("1.0.0", "2.0.0");
+            var manifest = feed.File("manifests/updater-manifest.2.0.0.json");
+            File.WriteAllText(manifest, File.ReadAllText(manifest).Replace("\"Date\": \"20260101\"", "\"Date\": \"20260102\""));
+            Assert.Equal(69, (await SendWhenIdle("check_for_update")).Code);
+
+            feed.Dispose();
+            Assert.Equal(64, (await SendWhenIdle("check_for_update")).Code);
+        }
+    }
+}
