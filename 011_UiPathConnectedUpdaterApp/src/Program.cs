@@ -3,6 +3,9 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
 using UiPath.Connected.Updater.App.Command;
+using UiPath.Connected.Updater.Client.Commands;
+using UiPath.Connected.Updater.Client.Logging;
+using UiPath.Connected.Updater.Client.Telemetry;
 using UiPath.Connected.Updater.Core;
 using UiPath.Connected.Updater.Core.Command;
 using UiPath.Connected.Updater.Core.Telemetry;
@@ -37,9 +40,9 @@ namespace UiPath.Connected.Updater.App
 
                 // Help runs without a service provider, so it never connects to the server or
                 // writes to the log file.
-                if (command is HelpCommand helpCommand)
+                if (command is HelpRequest helpRequest)
                 {
-                    helpCommand.Execute();
+                    helpRequest.PrintHelp();
                     return 0;
                 }
 
@@ -106,9 +109,9 @@ namespace UiPath.Connected.Updater.App
 
                     // After a successful uninstall a stop command is sent without waiting; its
                     // result does not change the exit code.
-                    if (communicationResult == 0 && command is UninstallCommand)
+                    if (communicationResult == 0 && command is UninstallRequest)
                     {
-                        await commandDispatcher.Dispatch(new StopCommand().ToString(), false, -1);
+                        await commandDispatcher.Dispatch(new StopRequest().ToString(), false, -1);
                     }
 
                     // Code 80 is logged as an error even though IsError does not flag it.

@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
+using UiPath.Connected.Updater.Client.Logging;
+using UiPath.Connected.Updater.Client.Telemetry;
 using UiPath.Connected.Updater.Core;
 using UiPath.Connected.Updater.Core.Command;
 using UiPath.Connected.Updater.Core.Engine;
@@ -38,10 +40,10 @@ namespace UiPath.Connected.Updater.UserHost
             var returnValue = ExitCodes.Success;
             try
             {
-                    _serviceProvider.GetService<IEngine>().LoadState(skipGovernancePull: true);
+                    _serviceProvider.GetService<IEngine>().LoadState(perUser: true);
                 // Awaited, so the process stays alive while the listener runs and exits only when
                 // the listener ends or throws.
-                await _serviceProvider.GetService<ICommandListener>().StartServer(skipGovernancePull: true);
+                await _serviceProvider.GetService<ICommandListener>().StartServer(perUser: true);
                 returnValue = ExitCodes.Success;
             }
             catch (Exception ex)

@@ -1,3 +1,4 @@
+using UiPath.Connected.Updater.Client;
 using System;
 using Microsoft.Extensions.DependencyInjection;
 using UiPath.Connected.Updater.Api;
@@ -16,7 +17,7 @@ namespace UiPath.Connected.Updater.UserHost
         {
             var serviceCollection = new ServiceCollection();
             // when an addon changes the Uipath.Connected.Updater.Api we need to modify the  parameters here
-            serviceCollection.AddSingleton<IUpdaterService>(UpdaterService.Create(withAddonsSupport: true));
+            serviceCollection.AddSingleton<IUpdaterService>(UpdaterService.Create(isPerUser: true));
             serviceCollection.AddSingleton<ICoreHostConstants, CoreHostConstants>();
             serviceCollection.AddSingleton<IMessageHandlerProvider, DummyMessageHandlerProvider>();
             // Core and download registrations are appended after the host's own, so for

@@ -5,6 +5,8 @@ using System.Threading.Tasks;
 using UiPath.Connected.Updater.Communication;
 using UiPath.Connected.Updater.Core.ApplicationConstants;
 using UiPath.Connected.Updater.Core.Command;
+using UiPath.Connected.Updater.Client.Commands;
+using UiPath.Connected.Updater.Client.Telemetry;
 using UiPath.Connected.Updater.Core.Telemetry;
 
 namespace UiPath.Connected.Updater.App.Command
@@ -57,7 +59,7 @@ namespace UiPath.Connected.Updater.App.Command
             {
                 // A missing single-instance mutex means the local server is not running, so it is
                 // started; the pipe client then waits up to 30 seconds for it.
-                if (!Mutex.TryOpenExisting("LOCAL_SERVER_SINGLE_INSTANCE", System.Security.AccessControl.MutexRights.Synchronize, out _))
+                if (!ServerMutexExists(CommandMutexNames.LOCAL_SERVER_SINGLE_INSTANCE))
                 {
                     Process.Start(new ProcessStartInfo { UseShellExecute = true, FileName = _applicationConstants.LocalProcessPath });
                 }
@@ -68,7 +70,7 @@ namespace UiPath.Connected.Updater.App.Command
             {
                 // The service is not started from here; when its mutex is absent the call returns
                 // 2 and nothing connects.
-                if (!Mutex.TryOpenExisting(CommandMutexNames.GetServerMutexName(), System.Security.AccessControl.MutexRights.Synchronize, out _))
+                if (!ServerMutexExists(CommandMutexNames.GetServerMutexName()))
                 {
                     Trace.TraceError("The Updater service is not running.");
                     return 2;
@@ -84,6 +86,14 @@ namespace UiPath.Connected.Updater.App.Command
 
             return 0;
         }
+
+        /// <summary>
+        /// On Windows only Synchronize is asked for, so a mutex the service made is visible to every user; named
+        /// mutexes elsewhere carry no access rights.
+        /// </summary>
+        private static bool ServerMutexExists(string name) => OperatingSystem.IsWindows()
+            ? MutexAcl.TryOpenExisting(name, System.Security.AccessControl.MutexRights.Synchronize, out _)
+            : Mutex.TryOpenExisting(name, out _);
 
         public async Task<int> Dispatch(string command, bool wait, int waitTimeout)
         {

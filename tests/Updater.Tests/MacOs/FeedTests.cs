@@ -36,7 +36,7 @@ public class FeedTests
     private static async Task<DaemonHarness> Configured(Feed feed)
     {
         var daemon = await StartAsync();
-        Assert.Equal(0, (await Send($"configure -channel Stable -channelList {feed.ChannelsUrl}")).Code);
+        Assert.Equal(0, (await SendWhenIdle($"configure -channel Stable -channelList {feed.ChannelsUrl}")).Code);
         return daemon;
     }
 
@@ -46,12 +46,12 @@ public class FeedTests
         using var feed = new Feed("1.0.0");
         await using var daemon = await StartAsync();
 
-        var unknown = await Send($"configure -channel Nope -channelList {feed.ChannelsUrl}");
+        var unknown = await SendWhenIdle($"configure -channel Nope -channelList {feed.ChannelsUrl}");
         Assert.Equal(1, unknown.Code);
         Assert.Contains("Channel 'Nope' was not found", unknown.Out);
-        Assert.Equal(0, (await Send($"configure -channel Stable -channelList {feed.ChannelsUrl}")).Code);
-        Assert.Equal((0, "Stable"), ((await Send("get_channels")).Code, (await Send("get_channels")).Out));
-        var described = await Send($"describe_channel -channel Stable -channelsUrl {feed.ChannelsUrl}");
+        Assert.Equal(0, (await SendWhenIdle($"configure -channel Stable -channelList {feed.ChannelsUrl}")).Code);
+        Assert.Equal((0, "Stable"), ((await SendWhenIdle("get_channels")).Code, (await SendWhenIdle("get_channels")).Out));
+        var described = await SendWhenIdle($"describe_channel -channel Stable -channelsUrl {feed.ChannelsUrl}");
         Assert.Equal("{\"ok\":true,\"platformVersion\":\"1.0.0\",\"products\":[{\"name\":\"Robot\",\"version\":\"1.0.0\"}]}", described.Out);
     }
 
@@ -61,7 +61,7 @@ public class FeedTests
         using var feed = new Feed("1.0.0");
         await using var daemon = await Configured(feed);
 
-        Assert.Equal(0, (await Send("install")).Code);
+        Assert.Equal(0, (await SendWhenIdle("install")).Code);
         Assert.StartsWith("install --platformInstallFolder", daemon.InstallerLog);
         Assert.Equal(71, (await SendWhenIdle("check_for_update")).Code);
 
@@ -77,8 +77,8 @@ public class FeedTests
     {
         using var feed = new Feed("1.0.0");
         await using var daemon = await Configured(feed);
-        Assert.Equal(0, (await Send("install")).Code);
-        Assert.Equal(1, (await Send("start_update")).Code);
+        Assert.Equal(0, (await SendWhenIdle("install")).Code);
+        Assert.Equal(1, (await SendWhenIdle("start_update")).Code);
 
         File.WriteAllText(Path.Combine(daemon.Home, "installer-cli.exit"), "14");
         feed.Publish("1.0.0", "2.0.0");
@@ -86,7 +86,7 @@ public class FeedTests
         Assert.Contains("UpdateReadyNotTriggered", await WaitForStatus("UpdateReadyNotTriggered"));
 
         File.Delete(Path.Combine(daemon.Home, "installer-cli.exit"));
-        Assert.Equal(0, (await Send("start_update")).Code);
+        Assert.Equal(0, (await SendWhenIdle("start_update")).Code);
         Assert.Contains("\"currentPlatformVersion\":\"2.0.0\"", await WaitForStatus("2.0.0\",\"ok\""));
     }
 
@@ -98,7 +98,7 @@ public class FeedTests
         try
         {
             await using var daemon = await Configured(feed);
-            Assert.Equal(0, (await Send("install -startPolling")).Code);
+            Assert.Equal(0, (await SendWhenIdle("install -startPolling")).Code);
             feed.Publish("1.0.0", "2.0.0");
             Assert.Contains("\"currentPlatformVersion\":\"2.0.0\"", await WaitForStatus("2.0.0\",\"ok\""));
             Assert.Contains("--currentManifest", daemon.InstallerLog);
@@ -114,11 +114,11 @@ public class FeedTests
     {
         using var feed = new Feed("1.0.0");
         await using var daemon = await Configured(feed);
-        Assert.Equal(0, (await Send("install")).Code);
+        Assert.Equal(0, (await SendWhenIdle("install")).Code);
 
-        Assert.Equal(0, (await Send("change")).Code);
+        Assert.Equal(0, (await SendWhenIdle("change")).Code);
         Assert.Contains("\ninstall --platformInstallFolder", daemon.InstallerLog);
-        Assert.Equal(0, (await Send("uninstall")).Code);
+        Assert.Equal(0, (await SendWhenIdle("uninstall")).Code);
         Assert.Contains("\nuninstall --platformInstallFolder", daemon.InstallerLog);
     }
 
@@ -130,14 +130,14 @@ public class FeedTests
         File.AppendAllText(zip, "altered");
         await using (var daemon = await Configured(feed))
         {
-            Assert.NotEqual(0, (await Send("install")).Code);
+            Assert.NotEqual(0, (await SendWhenIdle("install")).Code);
             Assert.Equal("", daemon.InstallerLog);
         }
 
         feed.Publish("1.0.0");
         await using (var daemon = await Configured(feed))
         {
-            Assert.Equal(0, (await Send("install")).Code);
+            Assert.Equal(0, (await SendWhenIdle("install")).Code);
             feed.Publish("1.0.0", "2.0.0");
             var manifest = feed.File("manifests/updater-manifest.2.0.0.json");
             File.WriteAllText(manifest, File.ReadAllText(manifest).Replace("\"Date\": \"20260101\"", "\"Date\": \"20260102\""));

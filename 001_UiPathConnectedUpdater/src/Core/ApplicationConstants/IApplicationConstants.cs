@@ -27,7 +27,7 @@ namespace UiPath.Connected.Updater.Core.ApplicationConstants
     public interface ICoreHostConstants:IHostIdentity
     {
         string ApplicationDataFolder { get; }
-        bool UnknownUpdaterVersionIsFatal { get; }
+        bool UnknownUpdaterVersionIsFatal => false;
         TimeSpan DefaultDelay { get; }
     }
 }

@@ -1,3 +1,5 @@
+using System.Security.AccessControl;
+using System.Security.Principal;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
@@ -208,6 +210,9 @@ internal class CommandListener : ICommandListener
             // Take the lock file before opening the pipe.
             AcquireServerLockFile(pipeName);
 
+            // The single-instance mutex tells the command-line app that this server is up.
+            _serverMutex = CreateServerMutex(perUser);
+
             // Subscribed before Start so the first message on the pipe already has a handler.
             _pipeServer.MessageReceived += this._pipeServer_MessageReceived;
 
@@ -216,6 +221,22 @@ internal class CommandListener : ICommandListener
 
         // Awaited outside the telemetry scope so the activity covers startup only.
         await _serverStoppedCompletionSource.Task;
+    }
+
+    /// <summary>
+    /// The machine server's mutex lets every user open it with Synchronize rights, which is all the app asks for.
+    /// </summary>
+    private static Mutex CreateServerMutex(bool perUser)
+    {
+        if (perUser || !OperatingSystem.IsWindows())
+        {
+            return new Mutex(true, perUser ? CommandMutexNames.LOCAL_SERVER_SINGLE_INSTANCE : CommandMutexNames.GetServerMutexName());
+        }
+
+        var security = new MutexSecurity();
+        security.AddAccessRule(new MutexAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), MutexRights.Synchronize, AccessControlType.Allow));
+        security.AddAccessRule(new MutexAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), MutexRights.FullControl, AccessControlType.Allow));
+        return MutexAcl.Create(true, CommandMutexNames.GetServerMutexName(), out _, security);
     }
 
     /// <summary>

@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.Threading.Tasks;
+using UiPath.Connected.Updater.Client.Logging;
+using UiPath.Connected.Updater.Client.Telemetry;
 using UiPath.Connected.Updater.Core;
 using UiPath.Connected.Updater.Core.Telemetry;
 using UiPath.Connected.Updater.Observability;

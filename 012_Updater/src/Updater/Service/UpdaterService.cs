@@ -2,6 +2,7 @@ using System;
 using Microsoft.Extensions.DependencyInjection;
 using System.Diagnostics;
 using System.ServiceProcess;
+using UiPath.Connected.Updater.Client.Telemetry;
 using UiPath.Connected.Updater.Core.Service;
 using UiPath.Connected.Updater.Core.Telemetry;
 
@@ -25,7 +26,7 @@ namespace Updater.Service
             using var activity = _serviceProvider?.GetService<ITelemetry>()?.StartActivity("Updater.ServiceOnStart");
             try
             {
-                _host.Start(true);
+                _host.Start(true, ServiceStartArguments.IsSyncUpgradePending(args));
             }
             catch (Exception ex)
             {

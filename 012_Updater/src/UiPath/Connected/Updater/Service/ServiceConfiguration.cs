@@ -1,3 +1,4 @@
+using UiPath.Connected.Updater.Client;
 using System;
 using UiPath.Connected.Updater.Api;
 using UiPath.Connected.Updater.Core.ApplicationConstants;
