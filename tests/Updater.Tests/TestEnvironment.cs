@@ -20,6 +20,7 @@ internal static class TestEnvironment
         // The feed stand-in runs on 127.0.0.1 with no revocation lists.
         Environment.SetEnvironmentVariable("UIPATH_CP_CERT_REVOCATION_OFFLINE", "1");
         Environment.SetEnvironmentVariable("no_proxy", "127.0.0.1");
+        Environment.SetEnvironmentVariable("APPLICATIONINSIGHTS_STATSBEAT_DISABLED", "true");
     }
 
     /// <summary>A fresh HOME (with its data folder) for a test that keeps state per user.</summary>

@@ -77,6 +77,10 @@ internal class BaseTelemetry : ITelemetry, IDisposable
                         {
                             options.ConnectionString = _updaterService.GetTelemetryConnectionString();
                             options.EnableLiveMetrics = false;
+                            // Every span is exported: the exporter's default since 1.6 samples at 5 traces a second,
+                            // which drops the first spans of a short run.
+                            options.SamplingRatio = 1.0f;
+                            options.TracesPerSecond = null;
                         })
                         .Build();
 

@@ -267,6 +267,10 @@ public static class PkgTelemetryApp
             {
                 o.ConnectionString = connectionString;
                 o.EnableLiveMetrics = false;
+                // Every span is exported: the exporter's default since 1.6 samples at 5 traces a second, which drops
+                // the lone span of a short run.
+                o.SamplingRatio = 1.0f;
+                o.TracesPerSecond = null;
             })
             .Build()!;
     }
