@@ -225,14 +225,14 @@ namespace UiPath.Connected.InstallDiagnostics
             _collectorService.CollectMachineTempLogs(machineFolder);
 
             // Upgrade Service logs
-            _collectorService.CollectUpgradeServiceLogs(userFolder, user: true);
-            _collectorService.CollectUpgradeServiceLogs(machineFolder, user: false);
+            _collectorService.CollectUpgradeServiceLogs(userFolder, collectFromUserProfile: true);
+            _collectorService.CollectUpgradeServiceLogs(machineFolder, collectFromUserProfile: false);
 
             _collectorService.CollectMsiLogs(userFolder, Environment.GetEnvironmentVariable("TEMP"));
             _collectorService.CollectMsiLogs(machineFolder, Path.Combine(Environment.GetEnvironmentVariable("SystemRoot"), "SystemTemp"));
 
-            _collectorService.CollectRobotLogs(userFolder, user: true);
-            _collectorService.CollectRobotLogs(machineFolder, user: false);
+            _collectorService.CollectRobotLogs(userFolder, collectFromUserProfile: true);
+            _collectorService.CollectRobotLogs(machineFolder, collectFromUserProfile: false);
 
             // Create empty folders we want to always include in the output
             Directory.CreateDirectory(Path.Combine(userFolder, "UiPathConnected"));

@@ -7,7 +7,7 @@ namespace UiPath.Connected.InstallDiagnostics
         // MSI logs include UserArguments requests such as:
         // INSTALLATION_ID = "{9419b31f-be6f-4cec-8bef-a5fb45a1ec94}"
         // MSIINSTALLPERUSER = "1"
-        private static readonly Regex InstallationIdRegex = new Regex("INSTALLATION_ID\\s*=\\s*['\"{]?([0-9a-fA-F-]+)['\"}]?", RegexOptions.Compiled);
+        private static readonly Regex InstallationIdRegex = new Regex("INSTALLATION_ID\\s*=\\s*['\"{]*([0-9a-fA-F-]+)['\"}]?", RegexOptions.Compiled);
 
         /// <summary>
         /// Returns the first match only, or null when there is none; the captured group holds only
