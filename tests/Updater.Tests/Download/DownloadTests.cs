@@ -1,24 +1,18 @@
-using System.Net.Http;
 using Microsoft.Extensions.DependencyInjection;
 using UiPath.Connected.Updater.Download;
 using UiPath.Connected.Updater.Download.DependencyInjection;
 using UiPath.Connected.Updater.Download.WebDownload;
+using UiPath.Connected.Updater.Shared;
 using Xunit;
 
 namespace Updater.Tests.Download;
 
 public class DownloadTests
 {
-    private sealed class DefaultHandlers : IMessageHandlerProvider
-    {
-        public HttpMessageHandler GetJsonRequestHandler() => null!;
-        public HttpMessageHandler GetDownloadsHandler() => null!;
-    }
-
     private static IPackageDownloader Downloader()
     {
         var services = new UpdaterDownloadConfiguration().GetRegisteredServices();
-        services.AddSingleton<IMessageHandlerProvider, DefaultHandlers>();
+        services.AddSingleton<IMessageHandlerProvider, DummyMessageHandlerProvider>();
         return services.BuildServiceProvider().GetRequiredService<IPackageDownloader>();
     }
 

@@ -191,15 +191,15 @@ internal class BaseTelemetry : ITelemetry, IDisposable
         return activity;
     }
 
+    public void Flush() => _tracerProvider?.ForceFlush(FlushTimeoutMs);
+
     /// <summary>
     /// Flushes pending spans for up to 10 seconds before release; it is also called on disable, so
     /// the instance stays reusable.
     /// </summary>
-    public void Flush() => _tracerProvider?.ForceFlush(FlushTimeoutMs);
-
     public void Dispose()
     {
-        _tracerProvider?.ForceFlush(FlushTimeoutMs);
+        Flush();
         ReleaseTelemetryResources();
     }
 

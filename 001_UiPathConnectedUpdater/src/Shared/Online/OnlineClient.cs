@@ -33,8 +33,9 @@ internal sealed class OnlineClient : IOnlineClient
         }
 
         // A handler from the host wins; otherwise the configured (or system) proxy applies.
-        var handler = _messageHandlerProvider.GetJsonRequestHandler() ?? new HttpClientHandler { Proxy = ProxyBuilder.Build(_proxySettings) };
-        using var client = new HttpClient(handler);
+        // The host's handler outlives this request; only a handler made here is disposed with the client.
+        var hostHandler = _messageHandlerProvider.GetJsonRequestHandler();
+        using var client = new HttpClient(hostHandler ?? new HttpClientHandler { Proxy = ProxyBuilder.Build(_proxySettings) }, disposeHandler: hostHandler is null);
         using var response = await client.GetAsync(uri).ConfigureAwait(false);
         response.EnsureSuccessStatusCode();
         return await response.Content.ReadAsStringAsync().ConfigureAwait(false);
