@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Globalization;
 using System.Linq;
+using System.Resources;
 using UiPath.Connected.InstallDiagnostics;
 using Xunit;
 
@@ -30,6 +32,15 @@ namespace Diagnostic.Tests
             Assert.True(collect.CommandLineMode);
             Assert.Null(collect.CollectorFilePath);
             Assert.Null(new CommandLineParser(new[] { "diag.exe", "/outputFile", Path.GetTempPath() + "no-extension" }).CollectorFilePath);
+        }
+
+        [Fact]
+        public void WindowMarkupStandsAtTheRootTheStartUriNames()
+        {
+            // App.InitializeComponent starts "MainWindow.xaml", resolved against the application root.
+            var assembly = typeof(CommandLineParser).Assembly;
+            var resources = new ResourceManager(assembly.GetName().Name + ".g", assembly);
+            Assert.NotNull(resources.GetResourceSet(CultureInfo.InvariantCulture, true, false).GetObject("mainwindow.baml"));
         }
 
         [Fact]

@@ -63,7 +63,7 @@ public class ApiAgainstDaemonTests
         Assert.Equal(("Stable", feed.ChannelsUrl, false, false), (state.CurrentChannel, state.ChannelsUri, state.AutoUpdateDisabled, state.UpdateReadyOrRunning));
         Assert.Equal("", await api.GetMaxAllowedVersion());
         Assert.Equal(PlatformUpdateStatus.NoPlatformInstalled, (await api.GetPlatformStatus()).Status);
-        Assert.Equal(ProductsCacheState.Unknown, (await api.GetInstalledProducts()).CacheState);
+        Assert.Equal(ProductsCacheState.Missing, (await api.GetInstalledProducts()).CacheState);
     }
 
     [Fact]
@@ -78,6 +78,8 @@ public class ApiAgainstDaemonTests
         Assert.Equal(0, (await DaemonHarness.SendWhenIdle($"configure -channel Stable -channelList {feed.ChannelsUrl}")).Code);
         Assert.Equal(0, (await DaemonHarness.SendWhenIdle("install")).Code);
         Assert.Equal("1.0.0", (await api.GetPlatformStatus()).CurrentPlatformVersion);
+        var installed = await api.GetInstalledProducts();
+        Assert.Equal((ProductsCacheState.Ok, "1.0.0", "Robot"), (installed.CacheState, installed.PlatformVersion, Assert.Single(installed.Products).Name));
 
         feed.Publish("1.0.0", "2.0.0");
         var check = await api.CheckForUpdate();

@@ -28,6 +28,7 @@ public class CliDaemonTests
             ("is_auto_update_disabled", 70, ""),
             ("set_auto_update_disabled -value false", 0, "false"),
             ("get_platform_status", 0, "\"status\":\"NoPlatformInstalled\""),
+            ("get_installed_products", 0, "\"productsCacheState\":\"missing\""),
             ("query_info -flags 5", 0, "\"currentChannel\":{\"ok\":true,\"value\":\"Beta\"}"),
             ("get_max_allowed_version", 0, ""),
             ("first_install_pending", 0, ""),

@@ -1,3 +1,5 @@
+using Microsoft.Extensions.DependencyInjection;
+using UiPath.Connected.Updater.Core.Platform;
 using Xunit;
 using static Updater.Tests.MacOs.DaemonHarness;
 
@@ -43,6 +45,9 @@ public class FeedTests
         Assert.Equal(0, (await SendWhenIdle("trigger_update")).Code);
         Assert.Contains("\"currentPlatformVersion\":\"2.0.0\"", await WaitForStatus("2.0.0\",\"ok\""));
         Assert.Contains("\nupgrade --platformInstallFolder", daemon.InstallerLog);
+        Assert.Equal("{\"platformVersion\":\"2.0.0\",\"products\":[{\"name\":\"Robot\",\"version\":\"2.0.0\"}],\"productsCacheState\":\"ok\",\"schemaVersion\":1}", (await SendWhenIdle("get_installed_products")).Out);
+        File.WriteAllText(daemon.Provider.GetRequiredService<IPlatformRepository>().GetInstallerManifestPath("2.0.0"), "{\"Products\": [");
+        Assert.Contains("\"productsCacheState\":\"unreadable\"", (await SendWhenIdle("get_installed_products")).Out);
     }
 
     [Fact]

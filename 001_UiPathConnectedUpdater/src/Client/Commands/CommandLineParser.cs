@@ -61,6 +61,7 @@ public static class CommandLineParser
         () => new FirstInstallPendingRequest(),
         () => new EngineBusyRequest(),
         () => new GetPlatformStatusRequest(),
+        () => new GetInstalledProductsRequest(),
         () => new GetMaxAllowedVersionRequest(),
         () => new CheckForUpdateRequest(),
         () => new TriggerUpdateRequest(),

@@ -58,6 +58,7 @@ namespace UiPath.Connected.Updater.Core.Command
             [typeof(FirstInstallPendingRequest)] = r => new FirstInstallPendingCommand((FirstInstallPendingRequest)r),
             [typeof(EngineBusyRequest)] = r => new EngineBusyCommand((EngineBusyRequest)r),
             [typeof(GetPlatformStatusRequest)] = r => new GetPlatformStatusCommand((GetPlatformStatusRequest)r),
+            [typeof(GetInstalledProductsRequest)] = r => new GetInstalledProductsCommand((GetInstalledProductsRequest)r),
             [typeof(GetMaxAllowedVersionRequest)] = r => new GetMaxAllowedVersionCommand((GetMaxAllowedVersionRequest)r),
             [typeof(CheckForUpdateRequest)] = r => new CheckForUpdateCommand((CheckForUpdateRequest)r),
             [typeof(TriggerUpdateRequest)] = r => new TriggerUpdateCommand((TriggerUpdateRequest)r),
