@@ -1,7 +1,7 @@
-using UiPath.Connected.Updater.Client;
 using System;
 using UiPath.Connected.Updater.Api;
 using UiPath.Connected.Updater.App.Command;
+using UiPath.Connected.Updater.Client;
 using UiPath.Connected.Updater.Core.ApplicationConstants;
 using Microsoft.Extensions.DependencyInjection;
 using System.IO;

@@ -1,7 +1,7 @@
-using UiPath.Connected.Updater.Client;
 using System;
 using Microsoft.Extensions.DependencyInjection;
 using UiPath.Connected.Updater.Api;
+using UiPath.Connected.Updater.Client;
 using UiPath.Connected.Updater.Core.ApplicationConstants;
 using UiPath.Connected.Updater.Core.Versioning;
 using UiPath.Connected.Updater.Download.DependencyInjection;

@@ -31,8 +31,7 @@ public sealed class FeedServer : IDisposable
     public string TelemetryLog => Path.Combine(_dir, "telemetry.jsonl");
 
     /// <param name="versions">The platform versions, oldest first: the last is current, the one before it previous.</param>
-    /// <param name="updaterVersion">The updater version the manifests name (not newer than the running one: no updater package).</param>
-    public FeedServer(string dir, int port, IReadOnlyList<string> versions, string updaterVersion = "1.0.0")
+    public FeedServer(string dir, int port, IReadOnlyList<string> versions)
     {
         _dir = Path.GetFullPath(dir);
         BaseUrl = $"http://127.0.0.1:{port}/";
@@ -41,7 +40,7 @@ public sealed class FeedServer : IDisposable
         var (key, leaf) = SigningChain();
         foreach (var version in versions)
         {
-            Publish(version, updaterVersion, key, leaf);
+            Publish(version, key, leaf);
         }
 
         Write("channels.json", new JObject
@@ -80,7 +79,7 @@ public sealed class FeedServer : IDisposable
         ["UpdaterManifest"] = $"updater-manifest.{version}.json",
     };
 
-    private void Publish(string version, string updaterVersion, RSA key, X509Certificate2 leaf)
+    private void Publish(string version, RSA key, X509Certificate2 leaf)
     {
         var installer = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "installer-cli.sh"));
         using var zip = new MemoryStream();
@@ -111,7 +110,8 @@ public sealed class FeedServer : IDisposable
             ["Date"] = "20260101",
             ["Version"] = version,
             ["InstallerMetadata"] = Metadata("Installer", version, zip.ToArray()),
-            ["UpdaterMetadata"] = Metadata("Updater", updaterVersion, []),
+            // The updater version is not newer than the running one's, so no updater package is asked for.
+            ["UpdaterMetadata"] = Metadata("Updater", "1.0.0", []),
         }, key, leaf));
     }
 

@@ -17,7 +17,6 @@ public enum CoreHostType
 {
     /// <summary>A command-line client with no host of its own.</summary>
     NotDefined,
-    Unknown = NotDefined,
 
     /// <summary>The Windows command-line app.</summary>
     App,
@@ -27,11 +26,9 @@ public enum CoreHostType
     CoreHostMachine = Service,
     UpdaterService = Service,
     Zeus = Service,
-    macOsPerMachine = Service,
 
     /// <summary>The per-user host: the Windows user host or the per-user macOS daemon.</summary>
     UserHost,
     Studio = UserHost,
     Classic = UserHost,
-    macOsPerUser = UserHost,
 }

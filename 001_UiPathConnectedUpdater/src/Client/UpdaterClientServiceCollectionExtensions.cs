@@ -31,7 +31,6 @@ public static class UpdaterClientServiceCollectionExtensions
         public string LogFileName => identity.LogFileName;
         public CoreHostType HostType => identity.HostType;
         public string GetUpdaterVersion() => identity.GetUpdaterVersion();
-        public bool UnknownUpdaterVersionIsFatal => false;
         public TimeSpan DefaultDelay => TimeSpan.FromDays(1);
 
         public string ApplicationDataFolder => RuntimeInformation.IsOSPlatform(OSPlatform.OSX)

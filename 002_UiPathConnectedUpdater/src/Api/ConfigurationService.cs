@@ -190,7 +190,7 @@ namespace UiPath.Connected.Updater.Api
 
             // A present file with a blank app path gets the legacy default. A missing or
             // unreadable file leaves apiConfig null, and a default UpdaterApi is used with
-            // configFileExists false.
+            // usingConnectedPlatform false.
             if (apiConfig is not null && string.IsNullOrWhiteSpace(apiConfig.UpdaterAppPath))
             {
                 apiConfig.UpdaterAppPath = ZeusConventions.GetLegacyZeusAppPath(isPerUser);

@@ -101,8 +101,6 @@ public abstract class CommandRequest
         return true;
     }
 
-    internal (string LongCommand, string ShortCommand) Verbs => (LongCommand, ShortCommand);
-
     public string FormatHelp(string helpText)
     {
         return $"{LongCommand}  {ShortCommand}  {helpText}";

@@ -1,8 +1,8 @@
-using System.Security.AccessControl;
-using System.Security.Principal;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Security.AccessControl;
+using System.Security.Principal;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using System.IO;

@@ -766,15 +766,15 @@ internal class Engine : IEngine
         {
             // Handle platform status if install was not finished
             _logger.LogTrace("Final platform status: {platformStatus}", status);
-            installPlatformResult = new UpdatePassResult(UpdatePassOutcome.NotFinished, FinalStatus: status);
+            installPlatformResult = new UpdatePassResult(UpdatePassOutcome.NotFinished, finalStatus: status);
         }
         else
         {
             // Finalize platform bookkeeping and updater state management
             FinalizeCandidatePlatform(platform);
             installPlatformResult = outcome == UpdatePassOutcome.Completed
-                ? new UpdatePassResult(UpdatePassOutcome.Completed, FinalStatus: status)
-                : new UpdatePassResult(UpdatePassOutcome.Failed, FinalStatus: status, ErrorFromInstaller: platform.LastInstallErrorFromInstaller);
+                ? new UpdatePassResult(UpdatePassOutcome.Completed, finalStatus: status)
+                : new UpdatePassResult(UpdatePassOutcome.Failed, finalStatus: status, errorFromInstaller: platform.LastInstallErrorFromInstaller);
         }
 
         return installPlatformResult;

@@ -27,13 +27,13 @@ internal sealed class UpdatePassResult
     public UpdatePassResult(
         UpdatePassOutcome outcome,
         UpdateCheckOutcome? checkOutcome = null,
-        PlatformStatus? FinalStatus = null,
-        bool ErrorFromInstaller = false)
+        PlatformStatus? finalStatus = null,
+        bool errorFromInstaller = false)
     {
         Outcome = outcome;
         CheckOutcome = checkOutcome;
-        this.FinalStatus = FinalStatus;
-        this.ErrorFromInstaller = ErrorFromInstaller;
+        FinalStatus = finalStatus;
+        ErrorFromInstaller = errorFromInstaller;
     }
 
     public UpdatePassOutcome Outcome { get; }

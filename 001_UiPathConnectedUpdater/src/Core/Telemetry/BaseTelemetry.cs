@@ -199,7 +199,7 @@ internal class BaseTelemetry : ITelemetry, IDisposable
     /// </summary>
     public void Dispose()
     {
-        Flush();
+        _tracerProvider?.ForceFlush(FlushTimeoutMs);
         ReleaseTelemetryResources();
     }
 

@@ -1,6 +1,6 @@
-using UiPath.Connected.Updater.Client;
 using System;
 using UiPath.Connected.Updater.Api;
+using UiPath.Connected.Updater.Client;
 using UiPath.Connected.Updater.Core.ApplicationConstants;
 using UiPath.Connected.Updater.Download.WebDownload;
 using Microsoft.Extensions.DependencyInjection;
