@@ -56,7 +56,7 @@ internal class DelayCoordinator : IDelayCoordinator
             var savedDelayStart = _stateManager.GetKeyData(DELAY_START_VALUE);
             if (!string.IsNullOrWhiteSpace(savedDelayStart))
             {
-                _delayStart = DateTime.Parse(savedDelayStart);
+                _delayStart = DateTime.Parse(savedDelayStart, null, DateTimeStyles.RoundtripKind);
             }
         }
 
@@ -184,7 +184,7 @@ internal class DelayCoordinator : IDelayCoordinator
             var savedDelayStart = _stateManager.GetKeyData(DELAY_START_VALUE);
             if (!string.IsNullOrWhiteSpace(savedDelayStart))
             {
-                _delayStart = DateTime.Parse(savedDelayStart);
+                _delayStart = DateTime.Parse(savedDelayStart, null, DateTimeStyles.RoundtripKind);
             }
         }
 
@@ -193,7 +193,7 @@ internal class DelayCoordinator : IDelayCoordinator
         if (_delayStart == null)
         {
             _delayStart = DateTime.UtcNow;
-            _stateManager.AddKeyData(DELAY_START_VALUE, _delayStart.ToString());
+            _stateManager.AddKeyData(DELAY_START_VALUE, _delayStart.Value.ToString("O"));
             if (string.IsNullOrWhiteSpace(_stateManager.GetKeyData(FIRST_POSTPONE_VALUE)))
             {
                 _stateManager.AddKeyData(FIRST_POSTPONE_VALUE, DateTime.UtcNow.ToString("O"));
