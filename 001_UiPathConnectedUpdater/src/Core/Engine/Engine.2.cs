@@ -875,6 +875,21 @@ namespace UiPath.Connected.Updater.Core.Engine
                 tcsStarted?.SetResult(ExitCodes.SUCCESS);
 
                 await candidatePlatform.InstallPlatform(this._engineState.CurrentPlatform, false, false, string.Empty);
+
+                var resultStatus = candidatePlatform.Status;
+                if (resultStatus == PlatformStatus.Restarting)
+                {
+                    this._logger.LogTrace("Restarting");
+                    this.Stop();
+                    return;
+                }
+
+                if (resultStatus is PlatformStatus.Downloading or PlatformStatus.Delayed)
+                {
+                    this._logger.LogTrace("{resultStatus}", resultStatus);
+                    return;
+                }
+
                 // The same finalisation as the loop, so success and failure update state the same
                 // way.
                 this.FinalizeCandidatePlatform(candidatePlatform);
