@@ -86,6 +86,7 @@ internal class InstallerInstaller : IInstallerInstaller
             _fileSystem.Directory.CreateDirectory(installationFolder);
         }
 
+        var copied = false;
         //let it run in background
         await Task.Run(() =>
         {
@@ -108,6 +109,7 @@ internal class InstallerInstaller : IInstallerInstaller
                 {
                     SimpleCopy(temporaryFolder, mcClaneFolder);
                 }
+                copied = true;
 
                 _fileSystem.Directory.Delete(temporaryFolder, true);
             }
@@ -119,7 +121,7 @@ internal class InstallerInstaller : IInstallerInstaller
 
         // On the Mac the bundle binary counts when present, otherwise the loose executable; either
         // one is taken as a finished installation.
-        if (!_fileSystem.File.Exists(GetInstallerExecutableNameForVersion(installerVersion)))
+        if (!copied || !_fileSystem.File.Exists(GetInstallerExecutableNameForVersion(installerVersion)))
         {
             // If this exception is thrown then the installation procedure could not be finished.
             throw new InvalidOperationException("Installation failed: McClane missing");
@@ -223,7 +225,7 @@ internal class InstallerInstaller : IInstallerInstaller
             {
                 var temppath = _fileSystem.Path.Combine(destinationDir, file.Name);
                 // Up to three attempts per file with 500 ms between them; a file that still fails
-                // is logged and skipped, not rethrown.
+                // is logged and the copy is aborted with an exception.
                 var nrRetries = 3;
                 FileInfo? newFile = null;
                 while (newFile == null && --nrRetries >= 0)
@@ -240,6 +242,8 @@ internal class InstallerInstaller : IInstallerInstaller
                         Thread.Sleep(500);
                     }
                 }
+                if (newFile == null)
+                    throw new IOException($"Could not copy {file.Name} to {temppath}");
             }
 
             if (dirs.Length > 0)
