@@ -157,7 +157,7 @@ internal class PlatformService : IPlatformService
     {
         using var _ = _telemetry.StartActivity("Updater.ChangePlatform");
 
-        await _setupCommunication.SendInstallCommand(
+        var result = await _setupCommunication.SendInstallCommand(
             new InstallCommandParameters(
                 _configurationProvider.GetConfiguration().ConfigFilePath,
                 _applicationConstants.ProductRoot,
@@ -171,10 +171,10 @@ internal class PlatformService : IPlatformService
         );
 
         // Processes of the installer version are killed after the command returns; the method
-        // returns true whatever the install command returned.
+        // returns false when the install command reported a failure.
         await _mopNinja.EnsureProcessesKilled(platform.InstallerVersion);
 
-        return true;
+        return !result.IsFailure();
     }
 
     // Artifact root of the current channel, or a fallback folder under the download folder when the channel is unavailable.
