@@ -215,11 +215,18 @@ internal class PlatformService : IPlatformService
             _coreHostConstants.HostType == CoreHostType.Studio);
         var sendTask = _setupCommunication.SendInstallCommand(commandParameters, platform.InstallerVersion);
 
-        await sendTask;
+        var result = await sendTask;
 
         // Processes are killed only after the install command has finished. Killing them earlier
         // could stop the setup process that the command relies on.
         await _mopNinja.EnsureProcessesKilled(platform.InstallerVersion);
+
+        if (result.IsFailure())
+        {
+            _logger.LogError("Installer CLI install returned {result} during platform change", result);
+            activity?.SetStatus(ActivityStatusCode.Error);
+            return false;
+        }
 
         return true;
     }
