@@ -82,4 +82,19 @@ public class EngineTests
             Assert.Equal(StateLoadStatus.CorruptRecoveredFromBackup, state.LoadStatus);
         }
     }
+
+    [Fact]
+    public void AnEmptyConfigurationReplacesTheSavedOneAcrossARestart()
+    {
+        TestEnvironment.NewHome();
+        using (var provider = MacOsUpdaterComposition.CreateServiceProvider(new Configuration("Stable", null, "http://127.0.0.1:9/channels.json"), perUser: true))
+        {
+            provider.GetRequiredService<IConfigurationProvider>().SetConfiguration(new Configuration(null, null, null));
+        }
+
+        using (var provider = MacOsUpdaterComposition.CreateServiceProvider(null, perUser: true))
+        {
+            Assert.Null(provider.GetRequiredService<IConfigurationProvider>().GetConfiguration().ChannelName);
+        }
+    }
 }

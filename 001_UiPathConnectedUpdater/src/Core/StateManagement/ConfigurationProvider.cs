@@ -175,8 +175,8 @@ namespace UiPath.Connected.Updater.Core.StateManagement
                 data.Add(AUTO_UPDATE_DISABLED_KEY, configuration.AutoUpdateDisabled.Value.ToString());
             }
 
-            // A configuration with every field empty writes nothing and counts as saved.
-            return data.Count == 0 || _keyValueSerializer.SaveState(data, _applicationConstants.ConfigurationFileName);
+            // A configuration with every field empty is still written, so it replaces the previous file.
+            return _keyValueSerializer.SaveState(data, _applicationConstants.ConfigurationFileName);
         }
 
         private void LoadConfiguration()
