@@ -61,7 +61,7 @@ internal class ZeusTelemetry : BaseTelemetry
             var config = _configurationProvider.GetConfiguration();
 
             activity?.SetTag("UpdateChannel", config.ChannelName);
-            activity?.SetTag("ChannelsListUrl", config.ChannelsDownloadURL);
+            activity?.SetTag("ChannelsListUrl", ChannelsUrlRedaction.Redact(config.ChannelsDownloadURL));
         }
 
         return activity;
