@@ -144,13 +144,17 @@ internal sealed class ManagedPreferencesReader
         // Only the stat fields at fixed offsets 4 (mode) and 16 (uid) are read; 256 bytes is room
         // for the whole structure.
         var buffer = new byte[256];
-        return ParseStat(LibC.StatArm64(path, buffer), buffer, out uid, out mode);
+        return ParseStat(RuntimeInformation.ProcessArchitecture == Architecture.X64
+            ? LibC.StatX64(path, buffer)
+            : LibC.StatArm64(path, buffer), buffer, out uid, out mode);
     }
 
     internal static bool TryGetOwnerAndMode(SafeFileHandle file, out uint uid, out uint mode)
     {
         var buffer = new byte[256];
-        return ParseStat(WithFd(file, fd => LibC.FstatArm64(fd, buffer)), buffer, out uid, out mode);
+        return ParseStat(WithFd(file, fd => RuntimeInformation.ProcessArchitecture == Architecture.X64
+            ? LibC.FstatX64(fd, buffer)
+            : LibC.FstatArm64(fd, buffer)), buffer, out uid, out mode);
     }
 
     private static bool ParseStat(int rc, byte[] buffer, out uint uid, out uint mode)
