@@ -1,5 +1,6 @@
 using UiPath.Connected.Updater.Api;
 using UiPath.Connected.Updater.Api.Config;
+using UiPath.Connected.Updater.Api.FileSystem;
 using Xunit;
 
 namespace Updater.Tests.Api;
@@ -29,5 +30,19 @@ public class SettingsTests
             Assert.False(service.IsUsingConnectedPlatform());
             Assert.False(service.IsTelemetryEnabled());
         }
+    }
+
+    [Fact]
+    public void ALegacyInstallationIdIsMovedToTheStableFile()
+    {
+        TestEnvironment.NewHome();
+        var service = new ConfigurationService(new FileSystemAbstraction(), useHostnameFreeInstallationId: true);
+        var store = service.CreateInstallationIdStore(true);
+        var id = Guid.NewGuid().ToString();
+        InstallationIdFile.WriteAtomically(new FileSystemAbstraction(), store.CurrentLegacyPath, id, overwrite: false);
+
+        Assert.Equal(InstallationIdSource.CurrentHostnameLegacy, service.EnsureInstallationId(true).Source);
+        var resolved = store.ResolveDetailed();
+        Assert.Equal((id, InstallationIdSource.StableFile), (resolved.Id, resolved.Source));
     }
 }

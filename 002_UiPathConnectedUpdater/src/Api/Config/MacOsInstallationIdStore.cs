@@ -87,9 +87,23 @@ namespace UiPath.Connected.Updater.Api.Config
         public InstallationIdResolution EnsureExists()
         {
             var resolved = ResolveDetailed();
-            // Any found source is returned as is, including an id from another hostname's file.
+            // Any found source is returned as is, including an id from another hostname's file; a
+            // legacy id is first copied into the stable file.
             if (resolved.Source != InstallationIdSource.None)
+            {
+                if (resolved.Source != InstallationIdSource.StableFile)
+                {
+                    try
+                    {
+                        WriteAtomically(StablePath, resolved.Id, overwrite: true);
+                    }
+                    catch (Exception ex)
+                    {
+                        Trace.TraceWarning($"Could not write the installation id to {StablePath}: {ex.Message}.");
+                    }
+                }
                 return resolved;
+            }
 
             // Only a proposal: CreateOrAdopt may return a peer's id instead.
             var fresh = Guid.NewGuid().ToString();
