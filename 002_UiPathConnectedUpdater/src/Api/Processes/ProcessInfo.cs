@@ -45,7 +45,17 @@ namespace UiPath.Connected.Updater.Api.Processes
         /// Null unless stdout was redirected; it may hold only part of the output until a wait has
         /// returned.
         /// </summary>
-        public string? StandardOutput => _standardOutput?.ToString();
+        public string? StandardOutput
+        {
+            get
+            {
+                if (_standardOutput is null)
+                    return null;
+
+                lock (_standardOutput)
+                    return _standardOutput.ToString();
+            }
+        }
 
         public void WaitForExit()
         {
@@ -120,7 +130,10 @@ namespace UiPath.Connected.Updater.Api.Processes
                 // Each line is added with AppendLine, so the child's line endings become
                 // Environment.NewLine in StandardOutput.
                 while (process.StandardOutput.ReadLine() is { } line)
-                    destination.AppendLine(line);
+                {
+                    lock (destination)
+                        destination.AppendLine(line);
+                }
             }
             catch (ObjectDisposedException)
             {
