@@ -3,7 +3,7 @@ using System.Windows;
 
 namespace UiPath.Connected.InstallDiagnostics
 {
-    public class App : Application
+    public partial class App : Application
     {
         protected override void OnStartup(StartupEventArgs e)
         {
