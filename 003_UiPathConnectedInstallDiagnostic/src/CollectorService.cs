@@ -116,7 +116,7 @@ namespace UiPath.Connected.InstallDiagnostics
             // Only Logs\UpdateLogs\<machine name> is copied, with no excluded subfolders. The
             // trusted root is the resolved AppData or ProgramData root, not the UpdateService
             // folder.
-            string[] upgradeLogsPath = { "Logs", "UpdateLogs", Environment.MachineName };
+            string[] upgradeLogsPath = { Path.Combine("Logs", "UpdateLogs", Environment.MachineName) };
             // Source: C:\ProgramData\UiPath\UpdateService\Logs\UpdateLogs; or
             // C:\Users\User>\AppData\Local\UiPath\UpdateService\Logs\UpdateLogs
             string sourceFolderPath = Environment.GetFolderPath(collectFromUserProfile ? Environment.SpecialFolder.LocalApplicationData : Environment.SpecialFolder.CommonApplicationData);
