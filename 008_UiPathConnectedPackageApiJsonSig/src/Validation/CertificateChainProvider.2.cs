@@ -27,6 +27,7 @@ namespace UiPath.Connected.Package.Api.JsonSigning.Validation
                     RevocationFlag = X509RevocationFlag.ExcludeRoot,
                     VerificationFlags = _offline || _ignoreRevocationUnknown
                         ? X509VerificationFlags.IgnoreRootRevocationUnknown |
+                          X509VerificationFlags.IgnoreCertificateAuthorityRevocationUnknown |
                           X509VerificationFlags.IgnoreEndRevocationUnknown
                         : X509VerificationFlags.NoFlag,
                     VerificationTime = DateTime.UtcNow
