@@ -45,7 +45,7 @@ public class Authenticode : IAuthenticode
     }
 
     [DllImport("wintrust.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-    static extern long WinVerifyTrust(
+    static extern int WinVerifyTrust(
         IntPtr hwnd,
         ref Guid pgActionID,
         ref WINTRUST_DATA pWVTData
