@@ -441,6 +441,7 @@ public class PackageCompressionService : ICompressionService
     {
         _fileSystem.Directory.CreateDirectory(directory);
         var canonicalDir = _fileSystem.Path.GetFullPath(directory);
+        var physicalRoot = ResolvePhysicalPath(canonicalDir);
 
         using (var archiveStream = _fileSystem.File.OpenRead(zipFilePath))
         using (var lzipStream = new LZipStream(archiveStream, SharpCompress.Compressors.CompressionMode.Decompress))
@@ -471,9 +472,9 @@ public class PackageCompressionService : ICompressionService
                 {
                     // Relative link targets resolve against the link's own folder, and the result
                     // must stay inside the root.
-                    var linkTarget = _fileSystem.Path.GetFullPath(_fileSystem.Path.Combine(_fileSystem.Path.GetDirectoryName(resolved)!, entry.LinkName));
-                    if (!linkTarget.StartsWith(canonicalDir + _fileSystem.Path.DirectorySeparatorChar, StringComparison.Ordinal)
-                        && linkTarget != canonicalDir)
+                    var linkTarget = ResolvePhysicalPath(_fileSystem.Path.Combine(_fileSystem.Path.GetDirectoryName(resolved)!, entry.LinkName));
+                    if (!linkTarget.StartsWith(physicalRoot + _fileSystem.Path.DirectorySeparatorChar, StringComparison.Ordinal)
+                        && linkTarget != physicalRoot)
                     {
                         throw new System.IO.IOException($"Refusing symlink escaping root: {entry.Name} -> {entry.LinkName}");
                     }
@@ -539,6 +540,47 @@ public class PackageCompressionService : ICompressionService
     {
         var fileInfo = new FileInfo(path);
         return fileInfo.LinkTarget;
+    }
+
+    /// <summary>
+    /// Resolves an absolute path component by component, following existing symbolic links.
+    /// </summary>
+    private string ResolvePhysicalPath(string path, HashSet<string>? active = null)
+    {
+        active ??= new HashSet<string>(StringComparer.Ordinal);
+        var root = _fileSystem.Path.GetPathRoot(path)!;
+        var current = root;
+        foreach (var part in path.Substring(root.Length).Split(_fileSystem.Path.DirectorySeparatorChar, StringSplitOptions.RemoveEmptyEntries))
+        {
+            if (part == ".")
+            {
+                continue;
+            }
+
+            if (part == "..")
+            {
+                current = _fileSystem.Path.GetDirectoryName(current) ?? current;
+                continue;
+            }
+
+            var next = _fileSystem.Path.Combine(current, part);
+            var target = GetSymlinkTarget(next);
+            if (string.IsNullOrEmpty(target))
+            {
+                current = next;
+                continue;
+            }
+
+            if (!active.Add(next))
+            {
+                throw new System.IO.IOException($"Symbolic link loop at {next}");
+            }
+
+            current = ResolvePhysicalPath(_fileSystem.Path.Combine(current, target), active);
+            active.Remove(next);
+        }
+
+        return current;
     }
 
     private static int GetUnixModeOr(string path, string octalFallback)
