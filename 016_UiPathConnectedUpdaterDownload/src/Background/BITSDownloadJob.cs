@@ -83,8 +83,14 @@ namespace UiPath.Connected.Updater.Download.Background
                     return Status;
                 }
 
-                // Cancelling during the delay throws out of the method, skipping the Stop below.
-                await Task.Delay(1000, _cancellationTokenSource?.Token ?? CancellationToken.None);
+                // Cancelling during the delay ends the wait, and the loop then reaches the Stop below.
+                try
+                {
+                    await Task.Delay(1000, _cancellationTokenSource?.Token ?? CancellationToken.None);
+                }
+                catch (OperationCanceledException)
+                {
+                }
             }
 
             // Leaves the loop only on cancellation, so the BITS job is cancelled too.
