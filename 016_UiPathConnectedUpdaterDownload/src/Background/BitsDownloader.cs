@@ -14,7 +14,7 @@ public class BitsDownloader : IBitsDownloader
     /// BITS to retry.
     /// </summary>
     private const uint ErrorDiskFull = 0x80070070;
-    private const uint UrlNotResolved = 0x800704DF;
+    private const uint UrlNotResolved = 0x80072EE7;
     /// <summary>
     /// Seconds between BITS retries for high-priority jobs; others keep the system default.
     /// </summary>
