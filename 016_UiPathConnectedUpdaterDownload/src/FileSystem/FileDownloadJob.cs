@@ -14,6 +14,8 @@ public class FileDownloadJob : DownloadJob, IDownloadJob
 
     private object _syncRoot = new object();
 
+    private Task<DownloadStatus> _completionTask;
+
     public FileDownloadJob(string productKey, 
         string sourceFilePath, 
         string destinationFilePath, 
@@ -44,6 +46,7 @@ public class FileDownloadJob : DownloadJob, IDownloadJob
         }
 
         _cancellationTokenSource = cancellationTokenSource ?? new CancellationTokenSource();
+        _completionTask = null;
         ErrorMessage = string.Empty;
     }
 
@@ -55,7 +58,15 @@ public class FileDownloadJob : DownloadJob, IDownloadJob
     /// <summary>
     /// Needs Start first, otherwise the token source is null when the copy loop reads it.
     /// </summary>
-    public virtual async Task<DownloadStatus> WaitForCompletion()
+    public virtual Task<DownloadStatus> WaitForCompletion()
+    {
+        lock (_syncRoot)
+        {
+            return _completionTask ??= RunDownload();
+        }
+    }
+
+    private async Task<DownloadStatus> RunDownload()
     {
         if (!File.Exists(URL))
         {
@@ -80,9 +91,14 @@ public class FileDownloadJob : DownloadJob, IDownloadJob
             int bytesRead = 0;
             long totalBytesRead = 0;
             var buffer = new byte[81920];
-            while ((bytesRead = await sourceStream.ReadAsync(buffer, 0, buffer.Length, _cancellationTokenSource.Token)) > 0)
+            CancellationToken cancellationToken;
+            lock (_syncRoot)
             {
-                await destinationStream.WriteAsync(buffer, 0, bytesRead, _cancellationTokenSource.Token);
+                cancellationToken = _cancellationTokenSource.Token;
+            }
+            while ((bytesRead = await sourceStream.ReadAsync(buffer, 0, buffer.Length, cancellationToken)) > 0)
+            {
+                await destinationStream.WriteAsync(buffer, 0, bytesRead, cancellationToken);
                 totalBytesRead += bytesRead;
 
                 // A zero-length source never enters the loop, so no division by zero; progress
