@@ -31,6 +31,8 @@ public class WebDownloadJob : DownloadJob, IDownloadJob
 
     private ResiliencePipeline _retryPipeline;
 
+    private Task<DownloadStatus> _completionTask;
+
     public WebDownloadJob(
         IMessageHandlerProvider messageHandlerProvider,
         string productKey,
@@ -77,6 +79,7 @@ public class WebDownloadJob : DownloadJob, IDownloadJob
         }
 
         _cancellationTokenSource = cancellation ?? new CancellationTokenSource();
+        _completionTask = null;
         ErrorMessage = string.Empty;
 
         var messageHandler = _messageHandlerProvider.GetDownloadsHandler();
@@ -113,13 +116,28 @@ public class WebDownloadJob : DownloadJob, IDownloadJob
         Complete();
     }
 
-    public async Task<DownloadStatus> WaitForCompletion()
+    public Task<DownloadStatus> WaitForCompletion()
+    {
+        lock (_syncRoot)
+        {
+            if (_downloadClient is null || _retryPipeline is null)
+            {
+                return RunDownload();
+            }
+
+            return _completionTask ??= RunDownload();
+        }
+    }
+
+    private async Task<DownloadStatus> RunDownload()
     {
         if (_downloadClient is null || _retryPipeline is null)
         {
             return SetError("Download job was not started.");
         }
 
+        // Read once: Complete on another thread sets the field to null while the download runs.
+        var cancellationToken = _cancellationTokenSource.Token;
         try
         {
             // The pipeline token is not passed to the request; cancellation comes only from the
@@ -133,7 +151,7 @@ public class WebDownloadJob : DownloadJob, IDownloadJob
                 using var httpResponse = await _downloadClient.GetAsync(
                     URL,
                     HttpCompletionOption.ResponseHeadersRead,
-                    _cancellationTokenSource.Token);
+                    cancellationToken);
                 httpResponse.EnsureSuccessStatusCode();
 
                 var contentLength = httpResponse.Content.Headers.ContentLength;
@@ -147,7 +165,7 @@ public class WebDownloadJob : DownloadJob, IDownloadJob
                     int read;
                     // A linked source per read lets the timeout cancel one read without cancelling
                     // the whole job.
-                    using (var readCancellation = CancellationTokenSource.CreateLinkedTokenSource(_cancellationTokenSource.Token))
+                    using (var readCancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
                     {
                         var readTask = downloadStream.ReadAsync(buffer, 0, buffer.Length, readCancellation.Token);
                         var timeoutTask = Task.Delay(ReadTimeout, readCancellation.Token);
@@ -162,7 +180,7 @@ public class WebDownloadJob : DownloadJob, IDownloadJob
                                 TaskScheduler.Default);
                             // A job cancellation that raced the timeout surfaces as cancellation,
                             // not as a retryable timeout.
-                            _cancellationTokenSource.Token.ThrowIfCancellationRequested();
+                            cancellationToken.ThrowIfCancellationRequested();
                             throw new TimeoutException($"Read operation timed out after {ReadTimeout.TotalSeconds} seconds.");
                         }
                         // Cancels the now unneeded delay task.
@@ -174,7 +192,7 @@ public class WebDownloadJob : DownloadJob, IDownloadJob
                         break;
                     }
 
-                    await destinationStream.WriteAsync(buffer, 0, read, _cancellationTokenSource.Token);
+                    await destinationStream.WriteAsync(buffer, 0, read, cancellationToken);
                     totalBytesRead += read;
                     if (contentLength != null)
                     {

@@ -30,6 +30,18 @@ public class DownloadTests
     }
 
     [Fact]
+    public async Task TwoWaitsOnOneOrderShareOneDownload()
+    {
+        using var server = new LoopbackServer(c => { c.Response.ContentLength64 = 3; c.Response.OutputStream.Write(new byte[] { 1, 2, 3 }); });
+        var target = Path.Combine(TestEnvironment.NewFolder("web-shared"), "package.zip");
+
+        var order = Downloader().AddDownloadOrder("shared", server.Prefix + "package.zip", target, true, null, new CancellationTokenSource());
+
+        Assert.Equal(new[] { DownloadStatus.Completed, DownloadStatus.Completed }, await Task.WhenAll(order.WaitForCompletion(), order.WaitForCompletion()));
+        Assert.Equal(1, server.Requests);
+    }
+
+    [Fact]
     public async Task FileDownloadCopiesALocalPath()
     {
         var folder = TestEnvironment.NewFolder("file");
