@@ -171,6 +171,7 @@ internal class InstallerInstaller : IInstallerInstaller
 
         // Set inside the task only on the ditto path, and read after the await.
         Exception? signatureStagingFailure = null;
+        var copied = false;
         await Task.Run(() =>
         {
             try
@@ -188,6 +189,7 @@ internal class InstallerInstaller : IInstallerInstaller
                     try
                     {
                         StagePreservingSignatures(installerDownloadPath, tempFolderPath, mcClaneFolder);
+                        copied = true;
                     }
                     catch (Exception ex)
                     {
@@ -214,6 +216,7 @@ internal class InstallerInstaller : IInstallerInstaller
                     // Before the copy, so the bundle is copied under its final name.
                     RenameBundleToNoindex(sourceDir);
                 SimpleCopy(sourceDir, mcClaneFolder);
+                copied = true;
 
                 _fileSystem.Directory.Delete(tempFolderPath, recursive: true);
             }
@@ -230,7 +233,7 @@ internal class InstallerInstaller : IInstallerInstaller
                 "Installation failed: staging the Installer with its signatures failed",
                 signatureStagingFailure);
 
-        if (!_fileSystem.File.Exists(GetInstallerExecutableNameForVersion(installerVersion)))
+        if (!copied || !_fileSystem.File.Exists(GetInstallerExecutableNameForVersion(installerVersion)))
         {
             throw new InvalidOperationException("Installation failed: McClane missing");
         }
@@ -611,8 +614,8 @@ internal class InstallerInstaller : IInstallerInstaller
     }
 
     /// <summary>
-    /// Recursive copy. Each file gets up to three attempts 500 ms apart. A file that still fails is
-    /// only logged, and copying goes on. Errors listing a folder are rethrown.
+    /// Recursive copy. Each file gets up to three attempts 500 ms apart. A file that still fails
+    /// aborts the copy with an exception, as do errors listing a folder.
     /// </summary>
     private void SimpleCopy(string sourceDir, string destinationDir)
     {
@@ -644,6 +647,8 @@ internal class InstallerInstaller : IInstallerInstaller
                         Thread.Sleep(500);
                     }
                 }
+                if (fi == null)
+                    throw new IOException($"Could not copy {file.Name} to {tempPath}");
             }
 
             if (dirs.Length > 0)
