@@ -22,9 +22,11 @@ namespace UiPath.Connected.Package.Api.Patching.Patchers
         public override void ApplyPatch(string v1FilePath, string v1TempFolderPath, string patchFolder, string v2FilePath, string v2TempFolderPath)
         {
             var v1FileRelPath = _fileSystem.Path.GetRelativePath(v1TempFolderPath, v1FilePath);
+            var v2FileRelPath = _fileSystem.Path.GetRelativePath(v2TempFolderPath, v2FilePath);
 
             // With no patch file, the v1 file is carried over unchanged.
-            if (FindPatchFile(v1FileRelPath, patchFolder, out var patchFilePath) == false)
+            if (FindPatchFile(v1FileRelPath, patchFolder, out var patchFilePath) == false
+                && FindPatchFile(v2FileRelPath, patchFolder, out patchFilePath) == false)
             {
                 KeepOriginalFile(v1FilePath, v2FilePath);
                 return;
