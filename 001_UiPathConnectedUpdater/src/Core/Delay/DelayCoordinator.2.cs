@@ -56,7 +56,7 @@ internal class DelayCoordinator : IDelayCoordinator
             {
                 // DateTime.Parse throws on a malformed stored value; the value is written with the
                 // default ToString format.
-                _delayStart = DateTime.Parse(delayStartRaw);
+                _delayStart = DateTime.Parse(delayStartRaw, null, DateTimeStyles.RoundtripKind);
             }
         }
 
@@ -124,7 +124,7 @@ internal class DelayCoordinator : IDelayCoordinator
             var delayStartRaw = _stateManager.GetKeyData(DELAY_START_VALUE);
             if (!string.IsNullOrWhiteSpace(delayStartRaw))
             {
-                _delayStart = DateTime.Parse(delayStartRaw);
+                _delayStart = DateTime.Parse(delayStartRaw, null, DateTimeStyles.RoundtripKind);
             }
         }
 
@@ -135,7 +135,7 @@ internal class DelayCoordinator : IDelayCoordinator
 
         _delayStart = DateTime.UtcNow;
         // Only the first delay writes this key, so repeated calls never extend the delay.
-        _stateManager.AddKeyData(DELAY_START_VALUE, _delayStart.ToString()!);
+        _stateManager.AddKeyData(DELAY_START_VALUE, _delayStart.Value.ToString("O"));
 
         // Persist the first-postpone timestamp in the round-trip "O" format, only when the key
         // is absent, so the postpone deadline is anchored on the first delay.
