@@ -126,8 +126,8 @@ internal sealed class ChannelMigrationService : IChannelMigrationService
         using var activity = _telemetry.StartActivity("Updater.ChannelMigration");
         activity?.SetTag("FromChannel", name);
         activity?.SetTag("ToChannel", nextName);
-        activity?.SetTag("FromChannelsUrl", url);
-        activity?.SetTag("ToChannelsUrl", nextUrl);
+        activity?.SetTag("FromChannelsUrl", ChannelsUrlRedaction.Redact(url));
+        activity?.SetTag("ToChannelsUrl", ChannelsUrlRedaction.Redact(nextUrl));
     }
 
     /// <summary>
