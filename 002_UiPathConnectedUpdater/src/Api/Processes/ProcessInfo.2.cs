@@ -39,7 +39,17 @@ internal class ProcessInfo : IProcessInfo
     /// <summary>
     /// Can be read while the process runs; it then returns a partial snapshot.
     /// </summary>
-    public string? StandardOutput => _standardOutput?.ToString();
+    public string? StandardOutput
+    {
+        get
+        {
+            if (_standardOutput is null)
+                return null;
+
+            lock (_standardOutput)
+                return _standardOutput.ToString();
+        }
+    }
 
     public void WaitForExit()
     {
@@ -112,7 +122,10 @@ internal class ProcessInfo : IProcessInfo
         {
             string? line;
             while ((line = process.StandardOutput.ReadLine()) is not null)
-                destination.AppendLine(line);
+            {
+                lock (destination)
+                    destination.AppendLine(line);
+            }
         }
         catch (ObjectDisposedException)
         {
