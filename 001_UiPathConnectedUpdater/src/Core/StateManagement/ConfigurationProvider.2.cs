@@ -129,12 +129,8 @@ internal class ConfigurationProvider : IConfigurationProvider
                 configExtractedKeyValues.Add(CHANNEL_KEY, _currentConfiguration.ChannelName);
             }
 
-            // An all-empty configuration is never written, so the previous file contents remain on
-            // disk.
-            if (configExtractedKeyValues.Count > 0)
-            {
-                _keyValueSerializer.SaveState(configExtractedKeyValues, _applicationConstants.ConfigurationFileName);
-            }
+            // An all-empty configuration is still written, so it replaces the previous file.
+            _keyValueSerializer.SaveState(configExtractedKeyValues, _applicationConstants.ConfigurationFileName);
         }
     }
 
