@@ -1,18 +1,11 @@
-using UiPath.Connected.Updater.Core.Platform;
-
 namespace UiPath.Connected.Updater.Core.Engine;
 
 /// <summary>
-/// Loop, Parked and WorkHolder are written only by EngineLoop.Publish. Empty starts with the
-/// default loop state, not parked and with no holder.
+/// NotStarted is 0, so a default LoopState is NotStarted.
 /// </summary>
-internal sealed record EngineSnapshot(IPlatform? Current, IPlatform? Target)
+internal enum LoopState
 {
-    public static EngineSnapshot Empty { get; } = new(Current: null, Target: null);
-
-    public LoopState Loop { get; init; }
-    public bool Parked { get; init; }
-    public WorkKind? WorkHolder { get; init; }
+    NotStarted,
+    Running,
+    Stopped,
 }
-
-internal readonly record struct LoopPass(bool IsManual, bool FirstOfRun);
