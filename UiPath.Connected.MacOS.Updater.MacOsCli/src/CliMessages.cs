@@ -25,7 +25,7 @@ namespace UiPath.Connected.MacOS.Updater.MacOsCli
         /// installer error code 80.
         /// </summary>
         internal static bool IsFailure(int code) =>
-            ((ExitCodes)code).IsError() || code == 80;
+            ((ExitCodes)code).IsError() || code == UpdaterLocalExitCodes.INSTALLER_ERROR;
 
         /// <summary>
         /// The code rendered for a person: the raw number plus its name when it has one, e.g. <c>0 (NoError)</c>.
@@ -37,10 +37,10 @@ namespace UiPath.Connected.MacOS.Updater.MacOsCli
             string name = code switch
             {
                 // The installer codes sit above the shared exit codes and carry their own names.
-                80 => "INSTALLER_ERROR",
-                81 => "INSTALL_TIMEOUT",
-                82 => "FIRST_INSTALL_PENDING",
-                83 => "ENGINE_BUSY_PROBE",
+                UpdaterLocalExitCodes.INSTALLER_ERROR => "INSTALLER_ERROR",
+                UpdaterLocalExitCodes.INSTALL_TIMEOUT => "INSTALL_TIMEOUT",
+                UpdaterLocalExitCodes.FIRST_INSTALL_PENDING => "FIRST_INSTALL_PENDING",
+                UpdaterLocalExitCodes.ENGINE_BUSY_PROBE => "ENGINE_BUSY_PROBE",
                 _ => ((ExitCodes)code).ToString(),
             };
             // An enum value with no name formats as its number. An equal string therefore marks an

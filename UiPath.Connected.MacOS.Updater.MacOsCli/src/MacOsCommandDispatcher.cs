@@ -127,8 +127,8 @@ namespace UiPath.Connected.MacOS.Updater.MacOsCli
             {
                 // The wait expired; the daemon may still be running the install.
                 Trace.TraceWarning($"{command.Split(' ')[0]} did not complete within {_installWaitMs} ms; the updater daemon may still be installing.");
-                // 81 is INSTALL_TIMEOUT. Program reports it as a hand-off, not as a failure.
-                return 81;
+                // Program reports it as a hand-off, not as a failure.
+                return UpdaterLocalExitCodes.INSTALL_TIMEOUT;
             }
 
             // Stops the timer once the reply has won, so the pending delay ends.

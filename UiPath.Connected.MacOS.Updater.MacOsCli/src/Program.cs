@@ -117,9 +117,9 @@ namespace UiPath.Connected.MacOS.Updater.MacOsCli
 
                     result = await cmdDispatcher.Dispatch(commandLine, cmdRequest.Wait, cmdRequest.WaitTimeout);
 
-                    // Checked before the failure test: 81 gets neither the failure line nor the
+                    // Checked before the failure test: INSTALL_TIMEOUT gets neither the failure line nor the
                     // background note, because the daemon still owns the install.
-                    if (result == 81)
+                    if (result == UpdaterLocalExitCodes.INSTALL_TIMEOUT)
                     {
                         Trace.TraceWarning($"Exit code after command dispatch: {(ExitCodes)result} (install wait expired; daemon still owns the install)");
                         console.WriteError("Install wait expired; the updater daemon is still installing in the background.");

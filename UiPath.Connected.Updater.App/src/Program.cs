@@ -116,7 +116,7 @@ namespace UiPath.Connected.Updater.App
 
                     // Code 80 is logged as an error even though IsError does not flag it.
                     if(((ExitCodes)communicationResult).IsError() ||
-                      communicationResult == 80)
+                      communicationResult == UpdaterLocalExitCodes.INSTALLER_ERROR)
                     {
                         Trace.TraceError($"Exit code after command dispatch: {(ExitCodes)communicationResult}");
                     }

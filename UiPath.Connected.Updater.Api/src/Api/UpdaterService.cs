@@ -275,11 +275,11 @@ namespace UiPath.Connected.Updater.Api
             var outcome = code.Value switch
             {
                 0 => CheckForUpdateOutcome.UpdateAvailable,
-                71 => CheckForUpdateOutcome.UpToDate,
-                72 => CheckForUpdateOutcome.DisallowedByPolicy,
-                65 => CheckForUpdateOutcome.NoPlatformInstalled,
-                69 => CheckForUpdateOutcome.SignatureValidationFailed,
-                2 => CheckForUpdateOutcome.ServiceNotRunning,
+                (int)Shared.ExitCodes.STATUS_UP_TO_DATE => CheckForUpdateOutcome.UpToDate,
+                (int)Shared.ExitCodes.STATUS_UPDATE_DISALLOWED_BY_POLICY => CheckForUpdateOutcome.DisallowedByPolicy,
+                (int)Shared.ExitCodes.STATUS_NO_PLATFORM_INSTALLED => CheckForUpdateOutcome.NoPlatformInstalled,
+                (int)Shared.ExitCodes.STATUS_SIGNATURE_VALIDATION_FAILED => CheckForUpdateOutcome.SignatureValidationFailed,
+                (int)Shared.ExitCodes.ERROR_WINDOWS_SERVICE_NOT_RUNNING => CheckForUpdateOutcome.ServiceNotRunning,
                 _ => CheckForUpdateOutcome.Error,
             };
 
@@ -310,12 +310,12 @@ namespace UiPath.Connected.Updater.Api
             var outcome = code.Value switch
             {
                 0 => TriggerUpdateOutcome.Accepted,
-                71 => TriggerUpdateOutcome.NothingToUpdate,
-                72 => TriggerUpdateOutcome.DisallowedByPolicy,
-                70 => TriggerUpdateOutcome.DisallowedByPolicy,
-                34 => TriggerUpdateOutcome.InstallAlreadyInProgress,
-                32 => TriggerUpdateOutcome.Busy,
-                2 => TriggerUpdateOutcome.ServiceNotRunning,
+                (int)Shared.ExitCodes.STATUS_UP_TO_DATE => TriggerUpdateOutcome.NothingToUpdate,
+                (int)Shared.ExitCodes.STATUS_UPDATE_DISALLOWED_BY_POLICY => TriggerUpdateOutcome.DisallowedByPolicy,
+                (int)Shared.ExitCodes.STATUS_AUTO_UPDATE_DISABLED => TriggerUpdateOutcome.DisallowedByPolicy,
+                (int)Shared.ExitCodes.ENGINE_BUSY_INSTALL => TriggerUpdateOutcome.InstallAlreadyInProgress,
+                (int)Shared.ExitCodes.ENGINE_BUSY => TriggerUpdateOutcome.Busy,
+                (int)Shared.ExitCodes.ERROR_WINDOWS_SERVICE_NOT_RUNNING => TriggerUpdateOutcome.ServiceNotRunning,
                 _ => TriggerUpdateOutcome.Error,
             };
             return Task.FromResult(outcome);
@@ -479,9 +479,9 @@ namespace UiPath.Connected.Updater.Api
         private bool CheckUpdateReadyOrRunning()
         {
             var code = ExecuteControlCommand("update_ready_or_running").ExitCode;
-            // Only exit code 68 means ready or running. Any other code, or no code, reads as
+            // Only STATUS_UPDATE_READY_OR_RUNNING means ready or running. Any other code, or no code, reads as
             // false.
-            return code.HasValue && code.Value == 68;
+            return code.HasValue && code.Value == (int)Shared.ExitCodes.STATUS_UPDATE_READY_OR_RUNNING;
         }
 
         private bool PerformStartUpdate()

@@ -86,7 +86,7 @@ public abstract class BaseCommand<TRequest>: ICommand
         activity?.SetTag("CommandResult", result.Code);
         // Status is Error when the code is an error ExitCodes value or equals 80, and Ok
         // otherwise.
-        activity?.SetStatus(((UiPath.Connected.Updater.Shared.ExitCodes)result.Code).IsError() || result.Code == 80
+        activity?.SetStatus(((UiPath.Connected.Updater.Shared.ExitCodes)result.Code).IsError() || result.Code == UpdaterLocalExitCodes.INSTALLER_ERROR
                ? ActivityStatusCode.Error
                : ActivityStatusCode.Ok);
     }

@@ -5,6 +5,7 @@ using UiPath.Connected.Common;
 using UiPath.Connected.Updater.Client.Commands;
 using UiPath.Connected.Updater.Core.Communication;
 using UiPath.Connected.Updater.Core.Engine;
+using UiPath.Connected.Updater.Shared;
 
 namespace UiPath.Connected.Updater.Core.Command;
 
@@ -42,7 +43,7 @@ internal class InstallCommand : BaseCommand<InstallRequest>
 
             // Only exit code 80 adds the last installer exit code to the output. Other failures
             // return empty text with their own code.
-            return new(exitCode == 80 ? DescribeInstallerFailure(serviceProvider.GetRequiredService<ISetupCommunication>().LastInstallerExitCode) : string.Empty, exitCode);
+            return new(exitCode == UpdaterLocalExitCodes.INSTALLER_ERROR ? DescribeInstallerFailure(serviceProvider.GetRequiredService<ISetupCommunication>().LastInstallerExitCode) : string.Empty, exitCode);
         }
 
         // After a successful install, a running engine is resumed. A stopped engine starts only

@@ -12,6 +12,7 @@ using UiPath.Connected.Updater.Core.StateManagement;
 using UiPath.Connected.Updater.Core.Versioning;
 using UiPath.Connected.Updater.Core.Time;
 using UiPath.Connected.Updater.Core.Engine.Polling;
+using UiPath.Connected.Updater.Shared;
 using UiPath.Connected.Updater.Shared.GroupPolicy;
 using UiPath.Connected.Updater.Shared.Online;
 
@@ -1098,7 +1099,7 @@ internal class Engine : IEngine
         if (!_loop.BeginWork(WorkKind.GoAhead))
         {
             // One go-ahead update at a time.
-            return 32;
+            return (int)ExitCodes.ENGINE_BUSY;
         }
 
         // RunContinuationsAsynchronously keeps TrySetResult, which is called from inside the
@@ -1145,7 +1146,7 @@ internal class Engine : IEngine
     {
         if (!_loop.BeginWork(WorkKind.Uninstall))
         {
-            return 32;
+            return (int)ExitCodes.ENGINE_BUSY;
         }
 
         try
@@ -1244,7 +1245,7 @@ internal class Engine : IEngine
     {
         if (!_loop.BeginWork(WorkKind.Change))
         {
-            return 32;
+            return (int)ExitCodes.ENGINE_BUSY;
         }
 
         var channelChanged = false;
@@ -1274,8 +1275,8 @@ internal class Engine : IEngine
             if (_engineState.CurrentPlatform == null)
             {
                 _logger.LogTrace("No platform to change!");
-                // This returns 65 when nothing is installed, even after the pre-finish pass ran.
-                return 65;
+                // This returns STATUS_NO_PLATFORM_INSTALLED when nothing is installed, even after the pre-finish pass ran.
+                return (int)ExitCodes.STATUS_NO_PLATFORM_INSTALLED;
             }
 
             _logger.LogTrace("Modifying current platform: {currentPlatformVersion}", _engineState.CurrentPlatform.PlatformVersion);
