@@ -213,9 +213,7 @@ internal class PlatformService : IPlatformService
             sessionId,
             interactive,
             _coreHostConstants.HostType == CoreHostType.Studio);
-        var sendTask = _setupCommunication.SendInstallCommand(commandParameters, platform.InstallerVersion);
-
-        var result = await sendTask;
+        var result = await _setupCommunication.SendInstallCommand(commandParameters, platform.InstallerVersion);
 
         // Processes are killed only after the install command has finished. Killing them earlier
         // could stop the setup process that the command relies on.
