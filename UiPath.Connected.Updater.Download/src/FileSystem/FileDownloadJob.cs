@@ -91,11 +91,9 @@ public class FileDownloadJob : DownloadJob, IDownloadJob
             int bytesRead = 0;
             long totalBytesRead = 0;
             var buffer = new byte[81920];
-            CancellationToken cancellationToken;
-            lock (_syncRoot)
-            {
-                cancellationToken = _cancellationTokenSource.Token;
-            }
+            // Read once, still under WaitForCompletion's lock: Complete on another thread sets the
+            // field to null while the copy runs.
+            var cancellationToken = _cancellationTokenSource.Token;
             while ((bytesRead = await sourceStream.ReadAsync(buffer, 0, buffer.Length, cancellationToken)) > 0)
             {
                 await destinationStream.WriteAsync(buffer, 0, bytesRead, cancellationToken);

@@ -122,7 +122,7 @@ public class WebDownloadJob : DownloadJob, IDownloadJob
         {
             if (_downloadClient is null || _retryPipeline is null)
             {
-                return RunDownload();
+                return Task.FromResult(SetError("Download job was not started."));
             }
 
             return _completionTask ??= RunDownload();
@@ -131,11 +131,6 @@ public class WebDownloadJob : DownloadJob, IDownloadJob
 
     private async Task<DownloadStatus> RunDownload()
     {
-        if (_downloadClient is null || _retryPipeline is null)
-        {
-            return SetError("Download job was not started.");
-        }
-
         // Read once: Complete on another thread sets the field to null while the download runs.
         var cancellationToken = _cancellationTokenSource.Token;
         try
