@@ -97,10 +97,10 @@ sealed class PipeConnection : IDisposable
         if (timeoutMiliseconds > 0)
             completedResult = await Task.WhenAny(completionSource.Task, Task.Delay(timeoutMiliseconds, cancellationToken), _cancellationSource.Task);
         else
-            completedResult = await Task.WhenAny(completionSource.Task, _cancellationSource.Task);
+            completedResult = await Task.WhenAny(completionSource.Task, Task.Delay(Timeout.Infinite, cancellationToken), _cancellationSource.Task);
 
-        // Returns null on timeout or when the connection is stopped; only a matched reply yields a
-        // message.
+        // Returns null on timeout, on cancellation or when the connection is stopped; only a matched
+        // reply yields a message.
         return completedResult is Task<Message> response && completedResult.IsCompleted ? response.Result : null;
     }
 
@@ -201,10 +201,11 @@ sealed class PipeConnection : IDisposable
                     }
                 }
             }
-        }).ContinueWith(_ =>
+        }).ContinueWith(readLoop =>
         {
-            // Disconnected fires only for a lost or corrupt stream, not when Stop ended the loop.
-            if (restartNeeded)
+            // Disconnected fires only for a lost or corrupt stream, or a message that fails to
+            // parse, not when Stop ended the loop.
+            if (restartNeeded || (readLoop.IsFaulted && !_cancellationSource.Task.IsCompleted))
             {
                 // The stream is gone, so a reply can no longer come: pending SendAndWait calls end with null.
                 _cancellationSource.TrySetResult(true);
