@@ -207,7 +207,7 @@ sealed class PipeConnection : IDisposable
             // parse, not when Stop ended the loop.
             if (restartNeeded || (readLoop.IsFaulted && !_cancellationSource.Task.IsCompleted))
             {
-                // The stream is gone, so a reply can no longer come: pending SendAndWait calls end with null.
+                // Nothing reads the stream any more, so a reply can no longer come: pending SendAndWait calls end with null.
                 _cancellationSource.TrySetResult(true);
                 Disconnected?.Invoke(this);
             }
