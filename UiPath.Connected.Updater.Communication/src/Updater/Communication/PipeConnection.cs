@@ -93,11 +93,9 @@ sealed class PipeConnection : IDisposable
         var completionSource = new TaskCompletionSource<Message>();
         RegisterForResponse(message.Id, completionSource);
         await Send(message);
-        Task completedResult;
-        if (timeoutMiliseconds > 0)
-            completedResult = await Task.WhenAny(completionSource.Task, Task.Delay(timeoutMiliseconds, cancellationToken), _cancellationSource.Task);
-        else
-            completedResult = await Task.WhenAny(completionSource.Task, Task.Delay(Timeout.Infinite, cancellationToken), _cancellationSource.Task);
+        // A timeout of zero or less waits with no time limit, until the reply, the token or Stop.
+        var delay = Task.Delay(timeoutMiliseconds > 0 ? timeoutMiliseconds : Timeout.Infinite, cancellationToken);
+        var completedResult = await Task.WhenAny(completionSource.Task, delay, _cancellationSource.Task);
 
         // Returns null on timeout, on cancellation or when the connection is stopped; only a matched
         // reply yields a message.
